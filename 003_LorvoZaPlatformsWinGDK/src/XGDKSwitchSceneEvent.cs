@@ -1,0 +1,9 @@
+namespace LorvoZa.Platforms.WinGDK
+{
+    /// <summary>
+    /// Event type with its own history; creating one records it.
+    /// </summary>
+    public class XGDKSwitchSceneEvent : XEvent<XGDKSwitchSceneEvent>
+    {
+    }
+}

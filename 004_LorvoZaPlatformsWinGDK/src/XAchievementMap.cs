@@ -1,0 +1,32 @@
+using Newtonsoft.Json;
+using Unity.XGamingRuntime;
+using JetBrains.Annotations;
+
+namespace LorvoZa.Platforms.WinGDK
+{
+    /// <summary>
+    /// Links a game achievement id to its Xbox id and caches whether it is unlocked.
+    /// </summary>
+    public class XAchievementMap
+    {
+        public XAchievementMap(string id, string xboxId, [CanBeNull] XblAchievement achievement)
+        {
+            AchievementID       =  id;
+            XAchievementID      =  xboxId;
+            // A missing Xbox achievement, or any progress state other than Achieved, counts as
+            // Unachieved.
+            Status              =  achievement == null ? XCachedAchievementStatus.Unachieved : achievement.ProgressState == XblAchievementProgressState.Achieved ? XCachedAchievementStatus.Unlocked : XCachedAchievementStatus.Unachieved;
+            XblAchievement      =  achievement;
+        }
+        
+        public string AchievementID { get; set; }
+        public string XAchievementID { get; set; }
+        public XCachedAchievementStatus Status { get; set; }
+
+        /// <summary>
+        /// If this is null, the player hasn't unlocked the achievement yet, or the user condition is not met.
+        /// </summary>
+        [CanBeNull]
+        public XblAchievement XblAchievement { get; set; }
+    }
+}
