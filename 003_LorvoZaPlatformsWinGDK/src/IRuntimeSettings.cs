@@ -1,9 +1,11 @@
 using UnityEngine;
+using static LorvoZa.Platforms.WinGDK.XConstants;
 
 namespace LorvoZa.Platforms.WinGDK
 {
     /// <summary>
     /// Define the basic settings most platforms need to work with.
+    /// Interface for settings implementation.
     /// </summary>
     public interface IRuntimeSettings : IAsset
     {
@@ -22,6 +24,7 @@ namespace LorvoZa.Platforms.WinGDK
 
         /// <summary>
         /// Handle Language Mapping :: IETF Culture Mapping :: Based on Windows Language settings.
+        /// Turns on mapping between system locales and the game's languages.
         /// </summary>
         bool LanguageMapping { get; set; }
 
@@ -39,6 +42,7 @@ namespace LorvoZa.Platforms.WinGDK
 
         /// <summary>
         /// Allow logging to the unity console.
+        /// Log switches are independent, so file and Unity logging can both be on.
         /// </summary>
         bool LoggingToUnity { get; set; }
 
@@ -59,6 +63,8 @@ namespace LorvoZa.Platforms.WinGDK
 
         /// <summary>
         /// Allows the encryption of console logs :: Utilizes AES-256 encryption.
+        /// Key and vector are used only when EncryptContent is true; keep them out of shared
+        /// builds.
         /// </summary>
         bool EncryptContent { get; set; }
         /// <summary>
@@ -76,6 +82,7 @@ namespace LorvoZa.Platforms.WinGDK
         bool AllowOverlay { get; set; }
         /// <summary>
         /// Unity log messages below this level are not forwarded.
+        /// Unity log messages below this level are dropped.
         /// </summary>
         LogType MinimumLogLevelForUnityLogs { get; set; }
     }

@@ -42,7 +42,7 @@ namespace LorvoZa.Platforms.WinGDK
         /// <summary>
         /// The tuple carries the old and new value, and either may be null.
         /// </summary>
-        event EventHandler<(object? from, object? to)> ValueChanged;
+        event EventHandler<(object? original, object? current)> ValueChanged;
 
         void SetLastFetched( DateTime? lastFetched );
     }

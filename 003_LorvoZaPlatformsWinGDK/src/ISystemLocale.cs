@@ -1,10 +1,10 @@
 using Unity.Microsoft.GDK.Tools;
-using UnityEngine;
 
 namespace LorvoZa.Platforms.WinGDK
 {
     /// <summary>
     /// ETF Containerr.
+    /// Interface for system locale implementation.
     /// </summary>
     public interface ISystemLocale
     {
@@ -35,17 +35,19 @@ namespace LorvoZa.Platforms.WinGDK
 
         /// <summary>
         /// Indicates wether the current system locale has a GDK language pair.
+        /// Read GDKLanguagePair only when HasGDKLanguagePair is true.
         /// </summary>
         bool HasGDKLanguagePair { get; set; }
 
         /// <summary>
         /// GDK SDK lanugage mapping enum.
         /// </summary>
-        [SerializeField] GameConfigLanguages GDKLanguagePair { get; set; }
+        GameConfigLanguages GDKLanguagePair { get; set; }
 
         /// <summary>
         /// Special mapping for translations.
+        /// Optional extra terms used for matching; may be null.
         /// </summary>
-        [SerializeField] string[] Terms { get; set; }
+        string[] Terms { get; set; }
     }
 }

@@ -13,7 +13,7 @@ namespace LorvoZa.Platforms.WinGDK
 	/// </summary>
 	public static class XConsole
 	{
-        private static readonly Regex   _unityLogRegex  = new(@"^( )*\[[XxIi].*\]( .*)?" );
+        private static readonly Regex   _unityLogRegex  = new(@"^(\[\d{3}\] |( )*\[[XxIi].*\]( .*)?)" );
 		
 		static IRuntimeSettings _settings;
 

@@ -11,6 +11,7 @@ namespace LorvoZa.Platforms.WinGDK
         Decimal,
         Float,
         Boolean,
-        String
+        String,
+        Enum
     }
 }

@@ -509,16 +509,16 @@ namespace LorvoZa.Platforms.WinGDK
         public static XSaveResult HR_ToXSaveResult(this int hr) =>
             hr switch
             {
-                0 => XSaveResult.OK,
-                unchecked((int)0x80830006) => XSaveResult.FILE_READ_FAILURE,
-                unchecked((int)0x80830003) => XSaveResult.FILE_OPEN_FAILURE,
-                unchecked((int)0x8083000B) => XSaveResult.FILE_WRITE_FAILURE,
-                unchecked((int)0x8083000A) => XSaveResult.INTERNAL_ERROR,
-                unchecked((int)0x80830008) => XSaveResult.USER_DOES_NOT_EXIST,
-                unchecked((int)0x80830001) => XSaveResult.NO_USER,
-                unchecked((int)0x80830002) => XSaveResult.TEMPORARY_DISABLED,
-                unchecked((int)0x8083000D) => XSaveResult.DUPLICATE,
-                _ => XSaveResult.PERMANENT_ERROR
+                0 => XSaveResult.Success,
+                unchecked((int)0x80830006) => XSaveResult.StorageFull,
+                unchecked((int)0x80830003) => XSaveResult.LocalStorageFull,
+                unchecked((int)0x8083000B) => XSaveResult.SyncFailed,
+                unchecked((int)0x8083000A) => XSaveResult.NotInSync,
+                unchecked((int)0x80830008) => XSaveResult.NotFound,
+                unchecked((int)0x80830001) => XSaveResult.InvalidContainerName,
+                unchecked((int)0x80830002) => XSaveResult.NoAccess,
+                unchecked((int)0x8083000D) => XSaveResult.HandleExpired,
+                _ => XSaveResult.UnknownError
             };
 
         /// <summary>

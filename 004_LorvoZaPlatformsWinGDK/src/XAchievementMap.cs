@@ -15,7 +15,7 @@ namespace LorvoZa.Platforms.WinGDK
             XAchievementID      =  xboxId;
             // A missing Xbox achievement, or any progress state other than Achieved, counts as
             // Unachieved.
-            Status              =  achievement == null ? XCachedAchievementStatus.Unachieved : achievement.ProgressState == XblAchievementProgressState.Achieved ? XCachedAchievementStatus.Unlocked : XCachedAchievementStatus.Unachieved;
+            Status              =  achievement == null ? XCachedAchievementStatus.Locked : achievement.ProgressState == XblAchievementProgressState.Achieved ? XCachedAchievementStatus.Unlocked : XCachedAchievementStatus.Locked;
             XblAchievement      =  achievement;
         }
         

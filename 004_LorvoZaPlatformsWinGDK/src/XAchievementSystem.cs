@@ -8,7 +8,6 @@ namespace LorvoZa.Platforms.WinGDK
     using UnityEngine;
 
     using Unity.XGamingRuntime;
-    using Unity.XGamingRuntime.SDK.XBL;
 
     /// <summary>
     /// Static entry point for achievements: Load fills _cache, and IsAchievementUnlocked and

@@ -1,4 +1,3 @@
-using Microsoft.Xbox;
 
 namespace LorvoZa.Platforms.WinGDK
 {

@@ -197,7 +197,7 @@ namespace LorvoZa.Platforms.WinGDK
         [PublicAPI]
         public static XSaveResult TrySaveBlob(string containerName, string blobName, byte[] data)
         {
-            if (!XAPI.IsActive) { return XSaveResult.NotActive; }
+            if (!XAPI.IsActive) { return XSaveResult.InvalidPlatform; }
 
             if (Application.isEditor)
             {
@@ -219,7 +219,7 @@ namespace LorvoZa.Platforms.WinGDK
                 // Returns NotInitialized here instead of throwing as EnsureProviderHandleExists
                 // would. The data.Length log above still throws on null data, and that lands in
                 // the generic catch as UnknownError.
-                if (_providerHandle == null) return XSaveResult.NotInitialized;
+                if (_providerHandle == null) return XSaveResult.MissingProviderHandle;
 
                 using (var container = XContainer.GetOrCreate(containerName, _providerHandle))
                 {

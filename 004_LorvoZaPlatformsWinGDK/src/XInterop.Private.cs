@@ -12,6 +12,7 @@ namespace LorvoZa.Platforms.WinGDK
     /// </summary>
     public static class XInterop
     {
+        public const int ERROR_SUCCESS = 0;
         public const int ERROR_FILE_NOT_FOUND = 0x2;
         public const int ERROR_PATH_NOT_FOUND = 0x3;
 

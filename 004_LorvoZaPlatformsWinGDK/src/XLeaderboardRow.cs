@@ -49,10 +49,10 @@ namespace LorvoZa.Platforms.WinGDK
             // back to the classic gamertag.
             var gamertag = XPlatformService.Resources.XboxLiveSettings.GamertagStyle switch
                            {
-                               XGamertagStyle.Gamertag       => row.Gamertag,
-                               XGamertagStyle.ModernGamertag => row.ModernGamertag,
-                               XGamertagStyle.UniqueModern   => row.ModernGamertagSuffix,
-                               XGamertagStyle.UExtended      => row.UniqueModernGamertag,
+                               XGamertagStyle.Classic        => row.Gamertag,
+                               XGamertagStyle.Modern         => row.ModernGamertag,
+                               XGamertagStyle.ModernSuffix   => row.ModernGamertagSuffix,
+                               XGamertagStyle.UniqueModern   => row.UniqueModernGamertag,
                                _                             => row.Gamertag
                            };
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Linq;
 using Unity.XGamingRuntime;
-using Unity.XGamingRuntime.SDK;
+using static Unity.XGamingRuntime.SDK;
 
 namespace LorvoZa.Platforms.WinGDK
 {
@@ -156,7 +156,7 @@ namespace LorvoZa.Platforms.WinGDK
             {
                 XLeaderboardType.Global => XblSocialGroupType.None,
                 XLeaderboardType.Friends => XblSocialGroupType.People,
-                XLeaderboardType.Favorites => XblSocialGroupType.Favorites,
+                XLeaderboardType.FavouriteFriends => XblSocialGroupType.Favorites,
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
             };
 
@@ -174,7 +174,7 @@ namespace LorvoZa.Platforms.WinGDK
                 aroundRank = -1;
             }
 
-            XConsole.Log(typeof(XLeaderboardsService), $"Building leaderboard query. :: Query {XUtils.TryJsonSerialize(new
+            XConsole.Log(typeof(XLeaderboardsService), "Building leaderboard query. :: Query " + XUtils.TryJsonSerialize(new
             {
                 XUID = xuid,
                 SCID = scid,
@@ -187,7 +187,7 @@ namespace LorvoZa.Platforms.WinGDK
                 AroundRank = (uint) (aroundRank == -1 ? 0 : aroundRank),
                 SkipResultToAroundRank = additionalColumns,
                 QueryType = XblLeaderboardQueryType.StandardLeaderboard,
-            }, global::Newtonsoft.Json.Formatting.None)}");
+            }, global::Newtonsoft.Json.Formatting.None));
 
             XblLeaderboardQuery query = default;
 

@@ -20,8 +20,8 @@ namespace LorvoZa.Platforms.WinGDK
         protected override void Initialize()
         {
             if (!XAPI.IsActive) return;
-            // When this setting is true, the lookup is skipped and Value is left unset.
-            if (XPlatformService.Resources.RuntimeSettings.LanguageMapping)
+            // When this setting is false, the lookup is skipped and Value is left unset.
+            if (!XPlatformService.Resources.RuntimeSettings.LanguageMapping)
             {
                 XConsole.Log<XLocalizationService>($"Localization service has been disabled.");
                 return;

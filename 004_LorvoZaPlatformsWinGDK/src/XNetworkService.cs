@@ -9,7 +9,7 @@ namespace LorvoZa.Platforms.WinGDK
     /// Created before the first scene loads; it only reports changes once the platform initialized
     /// event fires, so nothing is raised before the runtime is up.
     /// </summary>
-    [LoadLifecycle(LoadLifecycleEnum.BeforeSceneLoad, OnlyWhenGDKActive = true)]
+    [LoadLifecycle(LoadLifecycleEnum.Manual, OnlyWhenGDKActive = true)]
     public class XNetworkService : XSingleton<XNetworkService>
     {
         public static event EventHandler Disconnected;

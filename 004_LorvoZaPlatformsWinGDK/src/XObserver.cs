@@ -4,13 +4,13 @@ using UnityEngine.SceneManagement;
 namespace LorvoZa.Platforms.WinGDK
 {
     /// <summary>
-    /// The XObserver class is a [LoadLifecycle(LoadLifecycleEnum.Awake)] singleton class in the Unity3D game development engine designed to monitor and respond to scene management events.
+    /// The XObserver class is a [LoadLifecycle(LoadLifecycleEnum.Manual)] singleton class in the Unity3D game development engine designed to monitor and respond to scene management events.
     /// It automatically registers itself during the initialization phase, as indicated by the [RuntimeInitializeOnLoadMethod] attribute.
     /// This observer subscribes to three key Unity scene events: when a scene is loaded, when a scene is unloaded, and when the active scene changes.
     /// Each of these events triggers a log message with relevant information, providing insights into the scene transition process.
     /// This allows developers to easily track when scenes are being loaded, unloaded, or switched, which can be helpful for debugging and monitoring scene management flows in their games.
     /// </summary>
-    [LoadLifecycle(LoadLifecycleEnum.Awake)]
+    [LoadLifecycle(LoadLifecycleEnum.Manual)]
     public class XObserver : XSingleton<XObserver>
     {
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
@@ -18,7 +18,7 @@ namespace LorvoZa.Platforms.WinGDK
         {
             // Creates the singleton before the first scene loads, so that scene's sceneLoaded
             // event is also logged.
-            StartLifecycleManually(); // .Awake here
+            StartLifecycleManually();
         }
 
         protected override void Initialize()

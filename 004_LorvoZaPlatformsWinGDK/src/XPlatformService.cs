@@ -12,7 +12,7 @@ namespace LorvoZa.Platforms.WinGDK
     /// Without OnlyWhenGDKActive this service always starts, so the non-GDK path still loads
     /// resources and the console.
     /// </summary>
-    [LoadLifecycle(LoadLifecycleEnum.BeforeSceneLoad)]
+    [LoadLifecycle(LoadLifecycleEnum.Manual)]
     public class XPlatformService : XSingleton<XPlatformService>
     {
         /// <summary>
@@ -95,11 +95,11 @@ namespace LorvoZa.Platforms.WinGDK
             if (!XAPI.IsEditor && Resources.RuntimeSettings.CreateStoreContext)
             {
                 XConsole.Log<XPlatformService>(
-                    $"Creating Store Context for user :: 0x{XUserService.CurrentUser.Handle:x}");
+                    $"Creating Store Context for user :: 0x{XUserService.CurrentUser?.Handle:x}");
 
                 // TryExecute reports the failure without stopping setup; the created context
                 // handle is discarded.
-                XAPI.TryExecute(() => SDK.XStoreCreateContext(XUserService.CurrentUser.Handle, out _),
+                XAPI.TryExecute(() => SDK.XStoreCreateContext(XUserService.CurrentUser?.Handle, out _),
                     "Could not create a store context.");
 
                 XConsole.Log<XPlatformService>("Creating Store Context :: Completed");
@@ -198,7 +198,7 @@ namespace LorvoZa.Platforms.WinGDK
         {
             XConsole.Log<XPlatformService>("Start loading platform WinGDK subsystems");
 
-            if (Resources.RuntimeSettings.SceneLoadingStrategy == XSceneLoadingStrategy.ImmediatelyInDefaultMode)
+            if (Resources.RuntimeSettings.SceneLoadingStrategy == XSceneLoadingStrategy.AutoAsyncLoading)
             {
                 XConsole.Log<XPlatformService>(
                     "Platform has been initialized but still boots up the user :: Switching scene in async mode.");
@@ -243,7 +243,7 @@ namespace LorvoZa.Platforms.WinGDK
         private static void HandlePostInitSceneManagement()
         {
             if (Resources.RuntimeSettings.SceneLoadingStrategy ==
-                XSceneLoadingStrategy.PostInitializeOnGameRequest)
+                XSceneLoadingStrategy.GameEventLoading)
             {
                 // The history check covers a game that signalled readiness before boot finished,
                 // when a subscription would never see the event.
@@ -262,7 +262,7 @@ namespace LorvoZa.Platforms.WinGDK
                 }
             }
 
-            if (Resources.RuntimeSettings.SceneLoadingStrategy == XSceneLoadingStrategy.ImmediatelyInSyncMode)
+            if (Resources.RuntimeSettings.SceneLoadingStrategy == XSceneLoadingStrategy.AutoSyncLoading)
             {
                 XConsole.Log<XPlatformService>(
                     "Platform has been booted :: Switching scene as sync mode.");

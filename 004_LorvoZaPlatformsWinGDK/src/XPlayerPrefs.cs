@@ -32,7 +32,7 @@ namespace LorvoZa.Platforms.WinGDK
                     return false;
                 }
 
-                XConsole.Log<XPlayerPrefs>("Reading a value :: {0}", name);
+                XConsole.Log(typeof(XPlayerPrefs), "Reading a value :: {0}", name);
 
                 var bytes = XFileSystem.LoadBlob("GameSaves", "XPlayerPrefs");
                 // If the blob holds the JSON literal "null", deserializing gives null. The
@@ -40,13 +40,13 @@ namespace LorvoZa.Platforms.WinGDK
                 var result = JsonConvert.DeserializeObject<XPlayerPrefsData>(Encoding.UTF8.GetString(bytes)).Data
                     .TryGetValue(name, out value);
 
-                XConsole.Log<XPlayerPrefs>("Reading Value Completed :: Result {2} :: {0}: {1}", name, value, result);
+                XConsole.Log(typeof(XPlayerPrefs), "Reading Value Completed :: Result {2} :: {0}: {1}", name, value, result);
 
                 return result;
             }
             catch (Exception error)
             {
-                XConsole.LogError<XPlayerPrefs>("Unable to read player prefs: {0}", error);
+                XConsole.LogError(typeof(XPlayerPrefs), "Unable to read player prefs: {0}", error);
                 value = null;
                 return false;
             }
@@ -56,12 +56,12 @@ namespace LorvoZa.Platforms.WinGDK
         {
             try
             {
-                XConsole.Log<XPlayerPrefs>("Clearing PlayerPrefs");
+                XConsole.Log(typeof(XPlayerPrefs), "Clearing PlayerPrefs");
                 XFileSystem.DeleteBlob("GameSaves", "XPlayerPrefs");
             }
             catch (Exception error)
             {
-                XConsole.LogError<XPlayerPrefs>("Unable to clear player prefs: {0}", error);
+                XConsole.LogError(typeof(XPlayerPrefs), "Unable to clear player prefs: {0}", error);
             }
         }
 
@@ -73,7 +73,7 @@ namespace LorvoZa.Platforms.WinGDK
 
                 if (!XFileSystem.ExistsBlob("GameSaves", "XPlayerPrefs"))
                 {
-                    XConsole.Log<XPlayerPrefs>("Setting a value :: {0}: {1} :: No data found, creating new blob.", name,
+                    XConsole.Log(typeof(XPlayerPrefs), "Setting a value :: {0}: {1} :: No data found, creating new blob.", name,
                         value);
 
                     // The collection initializer adds into the dictionary created by the property
@@ -85,7 +85,7 @@ namespace LorvoZa.Platforms.WinGDK
                 }
                 else
                 {
-                    XConsole.Log<XPlayerPrefs>("Setting a value :: {0}: {1} :: Updating XPlayerPrefs", name,
+                    XConsole.Log(typeof(XPlayerPrefs), "Setting a value :: {0}: {1} :: Updating XPlayerPrefs", name,
                         value);
 
                     // This is a read-modify-write with no locking. Two concurrent SetValue calls
@@ -101,13 +101,13 @@ namespace LorvoZa.Platforms.WinGDK
                     XFileSystem.SaveBlob("GameSaves", "XPlayerPrefs", bytes);
                 }
 
-                XConsole.Log<XPlayerPrefs>("PlayerPrefs saved updated. {0} byte(s) written", bytes.Length);
+                XConsole.Log(typeof(XPlayerPrefs), "PlayerPrefs saved updated. {0} byte(s) written", bytes.Length);
             }
             catch (Exception error)
             {
                 // A failed save is only logged, so callers cannot tell whether the value was
                 // stored.
-                XConsole.LogError<XPlayerPrefs>("Unable to save player prefs: {0}", error);
+                XConsole.LogError(typeof(XPlayerPrefs), "Unable to save player prefs: {0}", error);
             }
         }
     }

@@ -104,12 +104,10 @@ namespace LorvoZa.Platforms.WinGDK {
             if (Setting) {
                 throw new InvalidOperationException($"Presence is already being set by another code location.");
             }
-            // The flag is raised before the argument check, so a blank id throws with Setting
-            // still true and blocks later calls.
-            Setting = true;
             if (string.IsNullOrWhiteSpace(presenceId)) {
                 throw new ArgumentNullException("presenceId");
             }
+            Setting = true;
             XConsole.Log(typeof(XRichPresenceService), "Setting the users presence for user '{1}' to '{0}'.", presenceId, XUserService.CurrentUser.Gamertag);
             // The presence object is built with an empty token array, so only presence strings
             // without tokens are supported.
@@ -147,7 +145,7 @@ namespace LorvoZa.Platforms.WinGDK {
                         throw new ArgumentException($"Could not find a statistic with name '{key}'. Make sure it's configured in the IStatisticsSettings scriptable object.");
                     }
                     object value = statValueDictionary[key];
-                    statistic.SetValue(value, syncImmediately: false);
+                    statistic.SetValue(value, fromXboxLiveServer: false);
                     // Values are staged without syncing; one upload afterwards covers every
                     // statistic that became dirty.
                     if (!shouldUpload && statistic.Dirty) {
@@ -159,7 +157,7 @@ namespace LorvoZa.Platforms.WinGDK {
                 }
             }
             if (shouldUpload) {
-                yield return XStatisticsService.Sync(XStatisticSyncMethod.DirtyOnly);
+                yield return XStatisticsService.Sync(XStatisticSyncMethod.Push);
             } else {
                 XConsole.Log(typeof(XRichPresenceService), $"Rich presence statistics are already up-to-date. Proceeding with setting the rich presence.");
             }

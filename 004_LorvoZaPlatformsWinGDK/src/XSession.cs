@@ -914,7 +914,7 @@ namespace LorvoZa.Platforms.WinGDK
             searchHandleId = null;
             string id = null;
 
-            if (!XAPI.TryExecute(() => SDK.XBL.XblMultiplayerSearchHandleGetId(SearchHandle, ref id), "Unable to get the search handle id."))
+            if (!XAPI.TryExecute(() => SDK.XBL.XblMultiplayerSearchHandleGetId(SearchHandle, out id), "Unable to get the search handle id."))
             {
                 return false;
             }

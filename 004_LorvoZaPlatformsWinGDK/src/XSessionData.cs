@@ -1,6 +1,6 @@
 using System;
 using Unity.XGamingRuntime;
-using Unity.XGamingRuntime.SDK;
+using static Unity.XGamingRuntime.SDK;
 
 namespace LorvoZa.Platforms.WinGDK
 {

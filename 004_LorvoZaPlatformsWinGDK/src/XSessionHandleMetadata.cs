@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using Unity.XGamingRuntime;
-using Unity.XGamingRuntime.SDK;
+using static Unity.XGamingRuntime.SDK;
 
 namespace LorvoZa.Platforms.WinGDK
 {

@@ -1,4 +1,3 @@
-using LorvoZa.Platforms.WinGDK.Private;
 using Newtonsoft.Json;
 using System;
 using System.Collections;
@@ -251,7 +250,7 @@ namespace LorvoZa.Platforms.WinGDK
             if (!XUserService.HasPrivilege(XUserPrivilege.Multiplayer))
             {
                 XConsole.LogWarning<XSessionsService>("Unable to join the session because the user doesn't have the 'Multiplayer' privilege.");
-                callback(XSessionJoinResult.PrivilegeFailure);
+                callback(XSessionJoinResult.AccountRestricted);
                 yield break;
             }
 
@@ -261,7 +260,7 @@ namespace LorvoZa.Platforms.WinGDK
             if (session.Members.Any(x => x.IsCurrentUser))
             {
                 XConsole.LogWarning<XSessionsService>("Unable to join the session because the user is already a member.");
-                callback(XSessionJoinResult.AlreadyInSession);
+                callback(XSessionJoinResult.AlreadyJoined);
                 yield break;
             }
 
@@ -270,7 +269,7 @@ namespace LorvoZa.Platforms.WinGDK
             if (session.Members.Length >= session.Constants.MaxMembersInSession)
             {
                 XConsole.LogWarning<XSessionsService>("Unable to join the session because the session is full.");
-                callback(XSessionJoinResult.SessionFull);
+                callback(XSessionJoinResult.Full);
                 yield break;
             }
 
@@ -286,7 +285,7 @@ namespace LorvoZa.Platforms.WinGDK
             // by now, the join is reported as SessionLocked.
             if (!success)
             {
-                callback(XSessionJoinResult.SessionLocked);
+                callback(XSessionJoinResult.UnableToJoin);
                 _sessionLock.Unlock();
                 yield break;
             }
@@ -807,9 +806,9 @@ namespace LorvoZa.Platforms.WinGDK
                 case 0x0:
                     return XSessionJoinResult.Success;
                 case 0x80190193:
-                    return XSessionJoinResult.AccessDenied;
+                    return XSessionJoinResult.Forbidden;
                 case 0x80190194:
-                    return XSessionJoinResult.SessionNotFound;
+                    return XSessionJoinResult.NotFound;
                 default:
                     return XSessionJoinResult.UnknownError;
             }

@@ -65,8 +65,7 @@ namespace LorvoZa.Platforms.WinGDK {
                 statEventData.Dimensions.ToString(),
                 statEventData.Measurements.ToString()
                 ),
-                errorMessage: "Unable to send stat event to the xbox servers.",
-                asyncOperation: false
+                errorMessage: "Unable to send stat event to the xbox servers."
                 );
             XConsole.Log(typeof(XStatisticsService), $"Stat event '{statEventData.EventName}' sent.");
         }
@@ -86,8 +85,7 @@ namespace LorvoZa.Platforms.WinGDK {
             yield return XAPI.ExecuteAsync<XblUserStatisticsResult>(resolve => 
                 SDK.XBL.XblUserStatisticsGetSingleUserStatisticsAsync(XUserService.CurrentUser.UserContext, XUserService.CurrentUser.XUID, XPlatformService.Resources.XboxLiveSettings.SCID, statNames, (r, x) => resolve(r, x)),
                 x => result = x,
-                errorMessage: "Unable to get the user statistics.", 
-                asyncOperation: true
+                errorMessage: "Unable to get the user statistics."
                 );
 
             // Assumes the async call set result; if the callback never assigns it, this line
@@ -124,8 +122,7 @@ namespace LorvoZa.Platforms.WinGDK {
             yield return XAPI.ExecuteAsync<XblUserStatisticsResult>(resolve => 
                 SDK.XBL.XblUserStatisticsGetSingleUserStatisticAsync(XUserService.CurrentUser.UserContext, XUserService.CurrentUser.XUID, XPlatformService.Resources.XboxLiveSettings.SCID, statName, (r, x) => resolve(r, x)),
                 x => result = x,
-                errorMessage: "Unable to get the user statistic.", 
-                asyncOperation: true
+                errorMessage: "Unable to get the user statistic."
                 );
             
             if (XUserService.CurrentUser.XUID != result.XboxUserId)
@@ -228,7 +225,7 @@ namespace LorvoZa.Platforms.WinGDK {
                         }
                     }
 
-                    stat.SetValue(value, broadcastChanged: true);
+                    stat.SetValue(value, fromXboxLiveServer: true);
                     XConsole.Log(typeof(XStatisticsService), $"Updated the statistic '{stat.Name}' to '{value}'.");
                     changeCount++;
                 }
@@ -246,8 +243,7 @@ namespace LorvoZa.Platforms.WinGDK {
         private static void RegisterSubscription() {
             XConsole.Log(typeof(XStatisticsService), "Registering a statistics changed handler.");
             XAPI.Execute(() => SDK.XBL.XblUserStatisticsAddStatisticChangedHandler(XUserService.CurrentUser.UserContext, OnStatisticsChanged),
-                errorMessage: "Unable to subscribe to the user statistics change event. This will result in RichPresence and Statistics malfunctions.",
-                asyncOperation: false
+                errorMessage: "Unable to subscribe to the user statistics change event. This will result in RichPresence and Statistics malfunctions."
                 );
             XConsole.Log(typeof(XStatisticsService), "Subscribed to stat change events.");
         }
@@ -289,7 +285,7 @@ namespace LorvoZa.Platforms.WinGDK {
 
             // Uses the first configured stat with this name; later stats with the same name in
             // other events are not updated.
-            statInSettings.SetValue(stat.ReadValue(), broadcastChanged: true);
+            statInSettings.SetValue(stat.ReadValue(), fromXboxLiveServer: true);
         }
 
         /// <summary>
@@ -320,11 +316,11 @@ namespace LorvoZa.Platforms.WinGDK {
                 // The parses use the current culture, so a decimal value written with '.' can fail
                 // under a culture that uses ',' and fall through to the catch.
                 return type switch {
-                    XStatisticDataType.Int => int.Parse(stat.Value),
+                    XStatisticDataType.Integer => int.Parse(stat.Value),
                     XStatisticDataType.Double => double.Parse(stat.Value),
                     XStatisticDataType.Decimal => decimal.Parse(stat.Value),
                     XStatisticDataType.Float => float.Parse(stat.Value),
-                    XStatisticDataType.Bool => bool.Parse(stat.Value),
+                    XStatisticDataType.Boolean => bool.Parse(stat.Value),
                     XStatisticDataType.String => stat.Value,
                     _ => stat.Value
                 };

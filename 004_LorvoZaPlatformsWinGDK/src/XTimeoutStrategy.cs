@@ -1,4 +1,3 @@
-using LorvoZa.Platforms.WinGDK.Storage;
 
 namespace LorvoZa.Platforms.WinGDK
 {

@@ -1,4 +1,3 @@
-using Microsoft.Gaming.Core;
 
 namespace LorvoZa.Platforms.WinGDK
 {

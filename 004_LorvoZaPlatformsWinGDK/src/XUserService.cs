@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Unity.XGamingRuntime;
-using Unity.XGamingRuntime.Interop;
 using UnityEngine;
 
 namespace LorvoZa.Platforms.WinGDK
@@ -422,9 +421,9 @@ namespace LorvoZa.Platforms.WinGDK
             return XPlatformService.Resources.XboxLiveSettings.GamertagStyle switch
                    {
                            XGamertagStyle.Classic     => XUserGamertagComponent.Classic,
-                           XGamertagStyle.ModerValue  => XUserGamertagComponent.Modern,
-                           XGamertagStyle.UniqueValue => XUserGamertagComponent.UniqueModern,
-                           XGamertagStyle.Suffix      => XUserGamertagComponent.ModernSuffix,
+                           XGamertagStyle.Modern      => XUserGamertagComponent.Modern,
+                           XGamertagStyle.UniqueModern => XUserGamertagComponent.UniqueModern,
+                           XGamertagStyle.ModernSuffix => XUserGamertagComponent.ModernSuffix,
                            _                          => XUserGamertagComponent.Modern
                    };
         }
@@ -560,10 +559,10 @@ namespace LorvoZa.Platforms.WinGDK
                                               (hr, userHandle) => { tcs.SetResult(new XAddUserResult(hr, userHandle)); });
             }, "Could not add default user silently.");
 
-            yield return XAPI.WaitForEnumerator(task: tcs,
-                                            timeoutInMilliseconds: 30 * 
+            yield return XAPI.WaitForEnumerator(tcs: tcs,
+                                            timeout: 30 * 
                                                                1000, 
-                                            cancellation: null, 
+                                            @finally: null, 
                                             timeoutStrategy: XTimeoutStrategy.ThrowCancelledException,
                                             "Timeout while waiting for the default user to be added.");
             XConsole.Log(typeof(XUserService), $"Adding default user silently. :: Complete :: 0x{tcs.Task.Result.HResult:x8}");
@@ -586,7 +585,7 @@ namespace LorvoZa.Platforms.WinGDK
 
             yield return XAPI.WaitForEnumerator(tcs,
                                             -1, 
-                                            cancellation: null,
+                                            @finally: null,
                                             timeoutStrategy: XTimeoutStrategy.ThrowCancelledException,
                                             null);
             
@@ -649,13 +648,13 @@ namespace LorvoZa.Platforms.WinGDK
             }
 
             XConsole.Log(typeof(XUserService), "Fetching user's profile picture");
-            yield return XAPI.ExecuteAsync(execute: handler =>
+            yield return XAPI.ExecuteAsync(invokerWithHandler: handler =>
                                            {
                                                SDK.XUserGetGamerPictureAsync(CurrentUser.Handle,
                                                                                   XUserGamerPictureSize.Large,
                                                                                   (x, y) => { handler.Invoke(x, y); });
                                            },
-                                           result: (byte[] result) =>
+                                           onResult: (byte[] result) =>
                                                    {
                                                        CurrentUser.ProfileImageBytes = result;
                                                    },
@@ -750,7 +749,7 @@ namespace LorvoZa.Platforms.WinGDK
             }
             else
             {
-                yield return XAPI.TryExecuteAsync(execute: handler =>
+                yield return XAPI.TryExecuteAsync<ulong[]>(invokerWithHandler: handler =>
                                                   {
                                                       SDK.XBL.XblPrivacyGetMuteListAsync(CurrentUser.UserContext,
                                                                                               (x,
@@ -760,7 +759,7 @@ namespace LorvoZa.Platforms.WinGDK
                                                                                                                  y);
                                                                                               });
                                                   },
-                                                  result: (_, result) =>
+                                                  onResult: (_, result) =>
                                                           {
                                                               CurrentUser.MuteList = result;
                                                           },
@@ -793,7 +792,7 @@ namespace LorvoZa.Platforms.WinGDK
             }
             else
             {
-                yield return XAPI.TryExecuteAsync(execute: handler =>
+                yield return XAPI.TryExecuteAsync<ulong[]>(invokerWithHandler: handler =>
                                                   {
                                                       SDK.XBL.XblPrivacyGetAvoidListAsync(CurrentUser.UserContext,
                                                                                                (x,
@@ -802,7 +801,7 @@ namespace LorvoZa.Platforms.WinGDK
                                                                                                    handler.Invoke(x, y);
                                                                                                });
                                                   },
-                                                  result: (_,
+                                                  onResult: (_,
                                                            result) =>
                                                           {
                                                               CurrentUser.AvoidList = result;

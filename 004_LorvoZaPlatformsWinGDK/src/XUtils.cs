@@ -2,11 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using LorvoZa.Platforms.WinGDK.Storage;
-using LorvoZa.Platforms.WinGDK.Storage.Configurations;
 using JetBrains.Annotations;
-using Microsoft.GameStreaming;
-using Microsoft.Xbox;
 using Newtonsoft.Json;
 
 namespace LorvoZa.Platforms.WinGDK
@@ -149,7 +145,7 @@ namespace LorvoZa.Platforms.WinGDK
         /// Never throws; on failure it logs and returns a placeholder text, so the result must not
         /// be parsed as JSON.
         /// </summary>
-        public static string TryJsonSerialize([CanBeNull] object obj, Formatting formatting = Formatting.None) {
+        public static string TryJsonSerialize([CanBeNull] this object obj, Formatting formatting = Formatting.None) {
             try {
                 return JsonConvert.SerializeObject(obj, formatting);
             } catch (Exception ex) {
@@ -273,7 +269,7 @@ namespace LorvoZa.Platforms.WinGDK
         /// </summary>
         private static string FormatMessage(uint dwMessageId) {
             StringBuilder errorBuffer = new StringBuilder(1024);
-            XInterop.TryRun(() => XInterop.Kernel32.FormatMessage(XInterop.FORMAT_MESSAGE_FROM_SYSTEM, 0, dwMessageId, 0, errorBuffer, 1024u, 0), "FormatMessage");
+            XInterop.TryRun(() => XInterop.Kernel32.FormatMessage(XInterop.Kernel32.FORMAT_MESSAGE_FROM_SYSTEM, 0, dwMessageId, 0, errorBuffer, 1024u, 0), "FormatMessage");
 
             return errorBuffer.ToString();
         }

@@ -22,12 +22,12 @@ namespace LorvoZa.Platforms.WinGDK.Public
         /// in the current platform value.
         /// </summary>
         [Header("Basic Settings")]
-        public XPlatforms m_Platforms = XPlatforms.None;
+        public XPlatforms m_Platforms = XPlatforms.Unknown;
         /// <summary>
         /// Picks which of Awake, OnEnable or Start runs Check automatically; the other two do
         /// nothing.
         /// </summary>
-        public LoadLifecycleEnum m_Lifecycle = LoadLifecycleEnum.Awake;
+        public LoadLifecycleEnum m_Lifecycle = LoadLifecycleEnum.OnAwake;
 
 #endregion
 
@@ -87,7 +87,7 @@ namespace LorvoZa.Platforms.WinGDK.Public
         /// </summary>
         public void Awake()
         {
-            if (m_Lifecycle is LoadLifecycleEnum.Awake)
+            if (m_Lifecycle is LoadLifecycleEnum.OnAwake)
             {
                 Check();
             }

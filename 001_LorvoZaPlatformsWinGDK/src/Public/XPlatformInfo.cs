@@ -41,7 +41,7 @@ namespace LorvoZa.Platforms.WinGDK.Public
         {
             get
             {
-                XPlatforms platforms = XPlatforms.None;
+                XPlatforms platforms = XPlatforms.Unknown;
 
                 if (IsStandaloneActive)
                 {
@@ -80,7 +80,7 @@ namespace LorvoZa.Platforms.WinGDK.Public
 
                 if (IsXSXActive)
                 {
-                    platforms |= XPlatforms.XboxSeries;
+                    platforms |= XPlatforms.XSX;
                 }
 
                 if (IsWin64Active)

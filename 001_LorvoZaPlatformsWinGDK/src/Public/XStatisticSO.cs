@@ -84,7 +84,7 @@ namespace LorvoZa.Platforms.WinGDK.Public
             XStatisticDataType.Decimal => (decimal) Value,
             XStatisticDataType.Double => (double) Value,
             XStatisticDataType.Enum => (string) Value,
-            XStatisticDataType.Int => (int) Value,
+            XStatisticDataType.Integer => (int) Value,
             XStatisticDataType.Float => (float) Value,
             XStatisticDataType.String => (string) Value,
             _ => throw new ArgumentOutOfRangeException()
@@ -138,12 +138,12 @@ namespace LorvoZa.Platforms.WinGDK.Public
         {
             preventUpload = false;
             
-            if (m_Operator == XStatisticOperator.None)
+            if (m_Operator == XStatisticOperator.Replace)
                 return;
             
             switch (m_Type)
             {
-                case XStatisticDataType.Int:
+                case XStatisticDataType.Integer:
                     ProcessNumericOperator(ref value, Value, 
                         x => x is string s ? int.Parse(s) : (int) x, 
                         (a, b) => a + b, 
@@ -193,17 +193,17 @@ namespace LorvoZa.Platforms.WinGDK.Public
             switch (m_Operator)
             {
                 case XStatisticOperator.Max:
-                    // Sets preventUpload when the new value is greater than or equal to the
-                    // current one, so SetValue discards it and the higher value is not stored.
-                    if (inbound.CompareTo(outbound) >= 0)
+                    // Sets preventUpload when the new value is less than or equal to the
+                    // current one, so SetValue discards it and the higher value is kept.
+                    if (inbound.CompareTo(outbound) <= 0)
                         preventUpload = true;
 
                     incomingValue = inbound;
                     break;
                 case XStatisticOperator.Min:
-                    // Sets preventUpload when the new value is less than or equal to the current
-                    // one, so SetValue discards it and the lower value is not stored.
-                    if (inbound.CompareTo(outbound) <= 0)
+                    // Sets preventUpload when the new value is greater than or equal to the current
+                    // one, so SetValue discards it and the lower value is kept.
+                    if (inbound.CompareTo(outbound) >= 0)
                         preventUpload = true;
                     
                     incomingValue = inbound;

@@ -1,4 +1,4 @@
-namespace SuperFantasyKingdom
+namespace LorvoZa.Platforms.WinGDK
 {
     /// <summary>
     /// Fixed identifiers shared with the online services backend, so changing a string here changes

@@ -1,8 +1,4 @@
 using System.Runtime.InteropServices;
-using Epic.OnlineServices.UI;
-using Epic.OnlineServices.Auth;
-using Epic.OnlineServices.Connect;
-using Epic.OnlineServices.Ecom;
 
 namespace Epic.OnlineServices
 {
