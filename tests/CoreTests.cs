@@ -73,7 +73,7 @@ namespace WinGDK.Tests
             XConsole.Log("after-" + marker);
 
             var text = WaitForLogLine("after-" + marker);
-            Assert.Single(Regex.Matches(text, Regex.Escape(marker) + "\\r?\\n"));
+            Assert.Single(Regex.Matches(text, "\\] " + Regex.Escape(marker)));
         }
     }
 
@@ -86,7 +86,7 @@ namespace WinGDK.Tests
         }
 
         [Fact]
-        public void EmitReachesEachSubscriberUntilUnsubscribedDespiteAThrowingHandler()
+        public async System.Threading.Tasks.Task EmitReachesEachSubscriberUntilUnsubscribedDespiteAThrowingHandler()
         {
             var first = new List<int>();
             var second = new List<int>();
@@ -97,9 +97,9 @@ namespace WinGDK.Tests
             XEventEmitter.Subscribe(a);
             XEventEmitter.Subscribe(b);
 
-            XEventEmitter.EmitAsync(new Ping { Value = 1 }).Wait();
+            await XEventEmitter.EmitAsync(new Ping { Value = 1 });
             XEventEmitter.Unsubscribe(a);
-            XEventEmitter.EmitAsync(new Ping { Value = 2 }).Wait();
+            await XEventEmitter.EmitAsync(new Ping { Value = 2 });
             XEventEmitter.Unsubscribe(b);
             XEventEmitter.Unsubscribe(throwing);
 

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("LorvoZa.Platforms.WinGDK")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+1dbde281eb80fdf7b07ee373b6b323876e073c64")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+2dd364526ff74eea3addaa7e4a8d1f22ac5d0995")]
 [assembly: System.Reflection.AssemblyProductAttribute("LorvoZa.Platforms.WinGDK")]
 [assembly: System.Reflection.AssemblyTitleAttribute("LorvoZa.Platforms.WinGDK")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
