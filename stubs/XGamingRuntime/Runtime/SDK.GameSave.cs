@@ -129,9 +129,12 @@ namespace Unity.XGamingRuntime
             return name.All(c => IsNameCharacter(c) || c == '/');
         }
 
-        /// <summary>A blob name: 1-64 characters of letters, digits, '_', '.' and '-'.</summary>
+        /// <summary>
+        /// A blob name: 1-64 characters, none of them a control character or one that a file name may not hold
+        /// (blobs are written out as files and files read in as blobs).
+        /// </summary>
         internal static bool IsValidBlobName(string name) =>
-            !string.IsNullOrEmpty(name) && name.Length <= BlobNameMaxLength && name.All(IsNameCharacter);
+            !string.IsNullOrEmpty(name) && name.Length <= BlobNameMaxLength && name.All(c => !char.IsControl(c) && "\\/:*?\"<>|".IndexOf(c) < 0);
 
         private static bool IsNameCharacter(char c) =>
             c < 128 && (char.IsLetterOrDigit(c) || c == '_' || c == '.' || c == '-');
