@@ -90,9 +90,9 @@ namespace LorvoZa.Platforms.WinGDK
             XGameSaveContainerInfo[] containerInfos = null;
             XAPI.Execute(() => SDK.XGameSaveEnumerateContainerInfoByName(providerHandle, containerName, out containerInfos), $"Could not enumerate containers by their name.");
 
-            // The result array is assumed non-null after a successful enumeration; zero entries
-            // means the container is absent.
-            return containerInfos.Length > 0;
+            // The runtime matches the name as a prefix, so the container is present only when an
+            // entry bears its whole name.
+            return containerInfos.Any(x => x.Name == containerName);
         }
 
         public override string ToString()

@@ -361,7 +361,7 @@ namespace LorvoZa.Platforms.WinGDK
                     {
                         var data     = LoadBlob(container.Name, blob.Name);
                         var filename = Path.GetFullPath(Path.Combine(folder.FullName, blob.Name));
-                        File.WriteAllBytes(filename, data);
+                        File.WriteAllBytes(filename, data ?? Array.Empty<byte>());
                         XConsole.Log(typeof(XFileSystem), "Exported '" + container.Name + "/" + blob.Name + "' to " + filename);
                         total++;
                     }
