@@ -282,7 +282,7 @@ namespace LorvoZa.Platforms.WinGDK
             // For instance if the session is locked, it will result in failure and the callback is invoked.
             session.Join(x => success = x);
             // The join callback is treated as having run synchronously; if it has not set success
-            // by now, the join is reported as SessionLocked.
+            // by now, the join is reported as UnableToJoin.
             if (!success)
             {
                 callback(XSessionJoinResult.UnableToJoin);
