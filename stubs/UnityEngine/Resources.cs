@@ -29,9 +29,12 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
 
         /// <summary>Null when the file does not exist or the type is not a ScriptableObject type.</summary>
-        public static Object Load(string path, Type systemTypeInstance)
+        public static Object Load(string path, Type systemTypeInstance) =>
+            Read(Path.Combine(UnityPlayer.ResourcesPath, path + ".json"), systemTypeInstance);
+
+        /// <summary>Reads an asset file by the rules above (also used by the editor's AssetDatabase).</summary>
+        internal static Object Read(string file, Type systemTypeInstance)
         {
-            var file = Path.Combine(UnityPlayer.ResourcesPath, path + ".json");
             if (!File.Exists(file) || !typeof(ScriptableObject).IsAssignableFrom(systemTypeInstance)) return null;
 
             var resolver = new AssetContractResolver();
@@ -57,7 +60,7 @@ namespace UnityEngine
             DefineBeforeUse(json, definitions, new HashSet<string>());
             var asset = serializer.Deserialize(new JTokenReader(json), systemTypeInstance) as Object;
             if (asset is null) return null;
-            if (string.IsNullOrEmpty(asset.name)) asset.name = Path.GetFileName(path);
+            if (string.IsNullOrEmpty(asset.name)) asset.name = Path.GetFileNameWithoutExtension(file);
             foreach (var created in resolver.Created) created.Enable();
             return asset;
         }
@@ -82,7 +85,7 @@ namespace UnityEngine
         }
 
         /// <summary>Reads fields by the engine's rules and makes assets through ScriptableObject.</summary>
-        private sealed class AssetContractResolver : DefaultContractResolver, ISerializationBinder
+        internal sealed class AssetContractResolver : DefaultContractResolver, ISerializationBinder
         {
             /// <summary>The assets made while reading, in order.</summary>
             public readonly List<ScriptableObject> Created = new List<ScriptableObject>();
