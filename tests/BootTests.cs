@@ -1,3 +1,4 @@
+#if !UNITY_EDITOR
 using System;
 using System.IO;
 using System.Linq;
@@ -101,3 +102,4 @@ namespace WinGDK.Tests
         }
     }
 }
+#endif

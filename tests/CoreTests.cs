@@ -10,6 +10,7 @@ using Xunit;
 
 namespace WinGDK.Tests
 {
+#if !UNITY_EDITOR
     /// <summary>Logging through XConsole and XLog, on the booted package.</summary>
     [Collection("Player")]
     public sealed class LoggingTests
@@ -76,6 +77,7 @@ namespace WinGDK.Tests
             Assert.Single(Regex.Matches(text, "\\] " + Regex.Escape(marker)));
         }
     }
+#endif
 
     /// <summary>XEventEmitter and XEvent history.</summary>
     public sealed class EventTests
