@@ -5,6 +5,7 @@ using System.Text;
 using LorvoZa.Platforms.WinGDK;
 using Xunit;
 
+#if !UNITY_EDITOR
 namespace WinGDK.Tests
 {
     /// <summary>Game saves through XFileSystem, XFileStream and XPlayerPrefs, on the booted package.</summary>
@@ -116,3 +117,4 @@ namespace WinGDK.Tests
         }
     }
 }
+#endif

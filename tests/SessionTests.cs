@@ -5,6 +5,7 @@ using LorvoZa.Platforms.WinGDK;
 using Unity.XGamingRuntime;
 using Xunit;
 
+#if !UNITY_EDITOR
 namespace WinGDK.Tests
 {
     /// <summary>Multiplayer sessions and join requests on the stand-in's session directory.</summary>
@@ -340,3 +341,4 @@ namespace WinGDK.Tests
         }
     }
 }
+#endif
