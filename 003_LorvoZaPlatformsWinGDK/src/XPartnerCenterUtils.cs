@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
+using Unity.Microsoft.GDK.Tools;
 
 namespace LorvoZa.Platforms.WinGDK
 {
@@ -229,8 +230,8 @@ namespace LorvoZa.Platforms.WinGDK
                 if (localisedStrings.Locale.HasGDKLanguagePair)
                 {
                     // The language pair name uses underscores while the XML locale attribute uses
-                    // hyphens, so a value such as en_US becomes en-US.
-                    var currentLocal = localisedStrings.Locale.GDKLanguagePair.ToString().Replace("_", "-");
+                    // hyphens, so a value such as en_US becomes en-US; default_ (English) is en-US.
+                    var currentLocal = localisedStrings.Locale.GDKLanguagePair == GameConfigLanguages.default_ ? "en-US" : localisedStrings.Locale.GDKLanguagePair.ToString().Replace("_", "-");
 
                     var xnLocalizedString = XName.Get("Value", locNS.NamespaceName);
                     var valueTitle = new XElement(xnLocalizedString,
