@@ -133,7 +133,7 @@ namespace LorvoZa.Platforms.WinGDK
             var sanitized = original.ToCharArray();
 
             for(int i = 0; i < sanitized.Length; i++) {
-                if (i > 0 && i + 1 < sanitized.Length && char.IsLower(sanitized[i + 1])) {
+                if (i > 0 && (!char.IsUpper(sanitized[i]) || i + 1 < sanitized.Length && char.IsLower(sanitized[i + 1]))) {
                     break;
                 }
                 sanitized[i] = char.ToLower(sanitized[i]);
