@@ -111,15 +111,13 @@ namespace LorvoZa.Platforms.WinGDK.Public
             }
         }
 
-        /// <summary>
-        /// SyncOnDemand and AllowOverlay are not copied, so they keep their defaults in the
-        /// returned data.
-        /// </summary>
         public XRuntimeSettings GetData() => new XRuntimeSettings
         {
             CreateStoreContext = CreateStoreContext,
             HandleTitleActivation = HandleTitleActivation,
             LanguageMapping = LanguageMapping,
+            AllowOverlay = AllowOverlay,
+            SyncOnDemand = SyncOnDemand,
             SceneLoadingStrategy = SceneLoadingStrategy,
             LoggingToFile = LoggingToFile,
             LoggingToUnity = LoggingToUnity,
