@@ -74,8 +74,8 @@ namespace LorvoZa.Platforms.WinGDK.Public
         public bool LoadUsersAvoidList { get; set; }
 
         /// <summary>
-        /// Privileges is always null here whatever the asset holds, so the privileges are read only
-        /// through the Privileges property.
+        /// Privileges is not copied (the plain class does not hold them), so the privileges are read
+        /// only through this asset's Privileges property.
         /// </summary>
         public XXboxLiveSettings GetData() => new XXboxLiveSettings
         {
@@ -89,7 +89,6 @@ namespace LorvoZa.Platforms.WinGDK.Public
             LoadProfilePicture = LoadProfilePicture,
             LoadUsersMuteList = LoadUsersMuteList,
             LoadUsersAvoidList = LoadUsersAvoidList,
-            Privileges = null,
         };
     }
 }
