@@ -28,6 +28,7 @@ namespace Unity.XGamingRuntime.Interop
         public const int E_NOT_VALID_STATE = unchecked((int)0x8007139F);      // HRESULT_FROM_WIN32(ERROR_INVALID_STATE)
         public const int E_CANCELLED = unchecked((int)0x800704C7);            // HRESULT_FROM_WIN32(ERROR_CANCELLED)
         public const int E_TIMEOUT = unchecked((int)0x800705B4);              // HRESULT_FROM_WIN32(ERROR_TIMEOUT)
+        public const int E_NETWORK_UNREACHABLE = unchecked((int)0x800704CF);  // HRESULT_FROM_WIN32(ERROR_NETWORK_UNREACHABLE)
 
         /// <summary>True when the code is a success (sign bit clear).</summary>
         public static bool SUCCEEDED(int hr) => hr >= 0;

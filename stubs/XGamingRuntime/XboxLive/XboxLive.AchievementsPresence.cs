@@ -1,6 +1,7 @@
 // Stand-in for Xbox Live: not the real service. Achievements (the title's achievements come from the
-// stand-in's settings; each user's progress is kept, 100 unlocks) and rich presence (each user's presence
-// id, reported back as the title record's presence string).
+// stand-in's settings; each user's progress is kept, 100 unlocks; reading them fails while the network is
+// down, as XboxHost.SetConnectivity(false) makes it) and rich presence (each user's presence id, reported
+// back as the title record's presence string).
 namespace Unity.XGamingRuntime
 {
     using System;
@@ -100,9 +101,10 @@ namespace Unity.XGamingRuntime
                 XblAchievementType type, bool unlockedOnly, XblAchievementOrderBy orderBy, uint skipItems, uint maxItems,
                 Action<int, XblAchievementsResultHandle> completion)
             {
-                if (context == null)
+                if (context == null || !Online)
                 {
-                    Done(() => completion(HR.E_INVALIDARG, null));
+                    var failure = context == null ? HR.E_INVALIDARG : HR.E_NETWORK_UNREACHABLE;
+                    Done(() => completion(failure, null));
                     return;
                 }
 

@@ -40,6 +40,12 @@ namespace Unity.XGamingRuntime
             internal static string Scid;
             internal static readonly List<XblContextHandle> Contexts = new List<XblContextHandle>();
 
+            /// <summary>False while the network is down (the connectivity hint below internet access).</summary>
+            internal static bool Online
+            {
+                get { lock (_registrations) return ConnectivityHint.ConnectivityLevel == XNetworkingConnectivityLevelHint.InternetAccess; }
+            }
+
             /// <summary>Queues a completion on the task queue (run by SDK.XTaskQueueDispatch).</summary>
             internal static void Done(Action completion) => XboxHost.Complete(completion);
 
