@@ -11,7 +11,7 @@ namespace LorvoZa.Platforms.WinGDK
 
     public class XLeaderboardTable : ILeaderboardTable
     {
-        private readonly XblLeaderboardResult _lastQuery;
+        private XblLeaderboardResult _lastQuery;
         private bool _loading;
 
 
@@ -101,6 +101,7 @@ namespace LorvoZa.Platforms.WinGDK
                     // are found, Rows keeps its earlier contents and the callback gets false.
                     EnsureRowsDataIntegrity(rows);
                     Rows = rows;
+                    _lastQuery = result;
                     callback?.Invoke(true);
                 }
                 catch (Exception ex)
