@@ -7,6 +7,7 @@ using Unity.XGamingRuntime;
 using UnityEngine;
 using Xunit;
 
+#if !UNITY_EDITOR
 namespace WinGDK.Tests
 {
     /// <summary>
@@ -312,3 +313,4 @@ namespace WinGDK.Tests
         }
     }
 }
+#endif
