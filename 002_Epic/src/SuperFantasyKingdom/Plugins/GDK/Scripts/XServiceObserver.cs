@@ -45,7 +45,8 @@ namespace SuperFantasyKingdom.Plugins.GDK.Scripts
         /// </summary>
         public void Awake()
         {
-            Poll(m_TargetServiceName);
+            // LastPollTime is still unset, so Update queries at once and records and reports the answer.
+            Update();
             if (m_AutoDisableOnStart)
                 enabled = false;
         }
