@@ -21,6 +21,9 @@ namespace WinGDK.Tests
             PersistentDataPath = NewFolder();
             UnityPlayer.PersistentDataPath = PersistentDataPath;
             UnityPlayer.DataPath = AppContext.BaseDirectory;
+            // The sc.exe stand-in that XServiceObserver runs, copied beside the tests.
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(AppContext.BaseDirectory, "ScExe") + Path.PathSeparator +
+                                                       Environment.GetEnvironmentVariable("PATH"));
             UnityPlayer.AddScene("Boot");
             UnityPlayer.AddScene("Game");
             UnityPlayer.Start(typeof(XPlatformService).Assembly);
