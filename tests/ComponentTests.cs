@@ -15,6 +15,7 @@ using Xunit;
 using static LorvoZa.Platforms.WinGDK.Public.XPlatformBehaviour.XPlatformBehaviours;
 using Object = UnityEngine.Object;
 
+#if !UNITY_EDITOR
 namespace WinGDK.Tests
 {
     /// <summary>The components that a game's scenes hold, made in the active scene of the booted package.</summary>
@@ -344,3 +345,4 @@ namespace WinGDK.Tests
         }
     }
 }
+#endif
