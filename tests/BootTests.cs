@@ -28,6 +28,14 @@ namespace WinGDK.Tests
             Assert.Equal(XboxHost.SignedInUser.Xuid, XUserService.CurrentUser.XUID);
             // The settings asset asks for the unique modern gamertag.
             Assert.Equal(XboxHost.SignedInUser.UniqueModernGamertag, XUserService.CurrentUser.Gamertag);
+            var user = XUserService.CurrentUser;
+            Assert.Equal(XboxHost.SignedInUser.IsGuest, user.IsGuest);
+            Assert.Equal(XUserAgeGroup.Adult, user.AgeGroup);
+            Assert.Equal(XboxHost.SignedInUser.MutedXuids, user.MuteList);
+            Assert.Equal(XboxHost.SignedInUser.AvoidedXuids, user.AvoidList);
+            Assert.NotEmpty(user.ProfileImageBytes);
+            Assert.NotNull(user.ProfileImage);
+            Assert.False(string.IsNullOrEmpty(user.SecureDeviceAddress));
             Assert.True(XFileSystem.Initialized);
             Assert.True(XAchievementSystem.AchievementsLoaded);
             Assert.Equal("Game", SceneManager.GetActiveScene().name);
@@ -40,6 +48,47 @@ namespace WinGDK.Tests
             Assert.False(XUserService.HasPrivilege(XUserPrivilege.UserGeneratedContent));
             // Not in the settings' list, so not loaded: refused although the runtime would grant it.
             Assert.False(XUserService.HasPrivilege(XUserPrivilege.CrossPlay));
+        }
+    }
+
+    /// <summary>Network state from the runtime's connectivity hint.</summary>
+    [Collection("Player")]
+    public sealed class NetworkTests
+    {
+        private readonly PlayerFixture _player;
+
+        public NetworkTests(PlayerFixture player) { _player = player; }
+
+        [Fact]
+        public void ConnectivityChangesRaiseDisconnectedAndConnectedOnce()
+        {
+            var events = new System.Collections.Generic.List<string>();
+            EventHandler disconnected = (_, _) => events.Add("Disconnected");
+            EventHandler connected = (_, _) => events.Add("Connected");
+            XNetworkService.Disconnected += disconnected;
+            XNetworkService.Connected += connected;
+            try
+            {
+                XboxHost.SetConnectivity(false);
+                Assert.True(_player.RunUntil(() => XNetworkService.InternetReachableLastTick == false));
+                Assert.False(XNetworkService.InternetReachable);
+                XboxHost.SetConnectivity(true);
+                Assert.True(_player.RunUntil(() => XNetworkService.InternetReachableLastTick == true));
+
+                XNetworkService.Get().EmulateDisconnect();
+                Assert.True(_player.RunUntil(() => XNetworkService.InternetReachableLastTick == false));
+                XNetworkService.Get().EmulateConnect();
+                Assert.True(_player.RunUntil(() => XNetworkService.InternetReachableLastTick == true));
+                _player.RunUntil(() => false, 5);
+            }
+            finally
+            {
+                XNetworkService.Disconnected -= disconnected;
+                XNetworkService.Connected -= connected;
+            }
+
+            Assert.Equal(new[] { "Disconnected", "Connected", "Disconnected", "Connected" }, events);
+            Assert.True(XNetworkService.InternetReachable);
         }
     }
 
