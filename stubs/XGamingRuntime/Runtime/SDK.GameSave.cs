@@ -113,11 +113,6 @@ namespace Unity.XGamingRuntime
             }
         }
 
-        internal static void ClearSaveSpaces()
-        {
-            lock (SaveLock) _saveSpaces.Clear();
-        }
-
         /// <summary>
         /// A container name: 1-255 characters of letters, digits, '_', '.', '-' and '/', the '/' only between
         /// non-empty segments.

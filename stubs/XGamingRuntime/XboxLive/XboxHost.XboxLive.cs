@@ -144,36 +144,6 @@ namespace Unity.XGamingRuntime
                 return SDK.XBL.RecentPlayers.TryGetValue(xuid, out var list) ? list.ToArray() : new XblMultiplayerActivityRecentPlayerUpdate[0];
         }
 
-        /// <summary>The user's connection to the multiplayer service drops: the contexts' subscription-lost and connection-id events are raised.</summary>
-        public static void LoseMultiplayerConnection(ulong xuid)
-        {
-            foreach (var context in SDK.XBL.ContextsOf(xuid))
-            {
-                Complete(context.RaiseSubscriptionLost);
-                Complete(context.RaiseConnectionIdChanged);
-            }
-        }
-
-        /// <summary>Forgets the Xbox Live part's state: initialization, contexts, statistics, achievements, presence, sessions.</summary>
-        public static void ResetXboxLiveState()
-        {
-            lock (SDK.XBL.Gate)
-            {
-                SDK.XBL.Initialized = false;
-                SDK.XBL.Scid = null;
-                SDK.XBL.Contexts.Clear();
-                SDK.XBL.Statistics.Clear();
-                SDK.XBL.AchievementProgress.Clear();
-                SDK.XBL.Presence.Clear();
-                SDK.XBL.Sessions.Clear();
-                SDK.XBL.SessionHandleIds.Clear();
-                SDK.XBL.SearchHandles.Clear();
-                SDK.XBL.Activities.Clear();
-                SDK.XBL.PendingRecentPlayers.Clear();
-                SDK.XBL.RecentPlayers.Clear();
-            }
-        }
-
         private static void Check(int hr, string what)
         {
             if (hr != HR.S_OK) throw new InvalidOperationException($"Could not {what} (0x{hr:x8}).");

@@ -24,8 +24,6 @@ namespace Unity.XGamingRuntime
         public event Action XblMultiplayerConnectionIdChanged;
 
         internal void RaiseSessionChanged(XblMultiplayerSessionChangeEventArgs args) => XblMultiplayerSessionChanged?.Invoke(args);
-        internal void RaiseSubscriptionLost() => XblMultiplayerSessionSubscriptionLost?.Invoke();
-        internal void RaiseConnectionIdChanged() => XblMultiplayerConnectionIdChanged?.Invoke();
 
         public override string ToString() => $"XblContext({Xuid})";
     }
@@ -113,12 +111,6 @@ namespace Unity.XGamingRuntime
                 if (context == null) return HR.E_INVALIDARG;
                 lock (Gate) context.MultiplayerSubscriptionsEnabled = enabled;
                 return HR.S_OK;
-            }
-
-            /// <summary>The live contexts of a user.</summary>
-            internal static XblContextHandle[] ContextsOf(ulong xuid)
-            {
-                lock (Gate) return Contexts.Where(c => c.Xuid == xuid).ToArray();
             }
         }
     }
