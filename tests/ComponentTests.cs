@@ -28,13 +28,6 @@ namespace WinGDK.Tests
 
         private string Logs => Path.Combine(_player.PersistentDataPath, "WinGDK", "Logs");
 
-        private static string Read(string path)
-        {
-            if (!File.Exists(path)) return "";
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            return new StreamReader(stream).ReadToEnd();
-        }
-
         /// <summary>The key is down during the next frame, which runs.</summary>
         private static void Press(KeyCode key)
         {
@@ -78,10 +71,10 @@ namespace WinGDK.Tests
                 var latest = Path.Combine(Logs, "XProfiler.Latest.log");
                 Press(KeyCode.F11);
                 Assert.True(overlay.Opened);
-                Assert.True(_player.RunUntil(() => Read(latest).Contains("FPS:"), 5000));
+                Assert.True(_player.RunUntil(() => PlayerFixture.ReadShared(latest).Contains("FPS:"), 5000));
                 Press(KeyCode.F11);
                 Assert.False(overlay.Opened);
-                Assert.Contains("XProfiler Log Ended", Read(latest));
+                Assert.Contains("XProfiler Log Ended", PlayerFixture.ReadShared(latest));
             });
         }
 
@@ -97,11 +90,11 @@ namespace WinGDK.Tests
                 Press(KeyCode.F11);
                 Press(KeyCode.Escape);
                 Assert.False(overlay.Opened);
-                var last = Read(Path.Combine(Logs, "XProfiler.Latest.log"));
+                var last = PlayerFixture.ReadShared(Path.Combine(Logs, "XProfiler.Latest.log"));
                 Assert.Contains("XProfiler Log Ended", last);
                 Press(KeyCode.F11);
                 Assert.True(overlay.Opened);
-                Assert.Equal(last, Read(Path.Combine(Logs, "XProfiler.Previous.log")));
+                Assert.Equal(last, PlayerFixture.ReadShared(Path.Combine(Logs, "XProfiler.Previous.log")));
             });
         }
 
@@ -152,7 +145,7 @@ namespace WinGDK.Tests
                     XConsole.Log<ComponentTests>(unhooked);
                     XConsole.Log<ComponentTests>("after-" + unhooked);
                     // Once the line after it is in the file, the log has raised its event for the first.
-                    Assert.True(_player.RunUntil(() => Read(Path.Combine(Logs, "XLog.Latest.log")).Contains("after-" + unhooked)));
+                    Assert.True(_player.RunUntil(() => PlayerFixture.ReadShared(Path.Combine(Logs, "XLog.Latest.log")).Contains("after-" + unhooked)));
                     UnityPlayer.Frame();
                     Assert.DoesNotContain(unhooked, console.text);
 
@@ -337,7 +330,7 @@ namespace WinGDK.Tests
         [Fact]
         public void ObserverLoggedTheSceneChangesOfTheBoot()
         {
-            var log = Read(Path.Combine(Logs, "XLog.Latest.log"));
+            var log = PlayerFixture.ReadShared(Path.Combine(Logs, "XLog.Latest.log"));
             Assert.Contains("[XObserver] Scene loaded: Boot, Mode: Single", log);
             Assert.Contains("[XObserver] Scene unloaded: Boot", log);
             Assert.Contains("[XObserver] Scene loaded: Game, Mode: Single", log);

@@ -33,11 +33,7 @@ namespace WinGDK.Tests
             return ReadLog();
         }
 
-        private string ReadLog()
-        {
-            using var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return new StreamReader(stream).ReadToEnd();
-        }
+        private string ReadLog() => PlayerFixture.ReadShared(LogFile);
 
         [Fact]
         public void XConsoleMessageReachesTheEngineConsoleAndTheLogFile()

@@ -41,6 +41,14 @@ namespace WinGDK.Tests
             return path;
         }
 
+        /// <summary>Reads a file that the package may still be writing; empty when it is not there.</summary>
+        public static string ReadShared(string path)
+        {
+            if (!File.Exists(path)) return "";
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            return new StreamReader(stream).ReadToEnd();
+        }
+
         /// <summary>Runs frames until the condition holds, within a frame budget.</summary>
         public bool RunUntil(Func<bool> condition, int maxFrames = 2000) => UnityPlayer.RunUntil(condition, maxFrames);
 
