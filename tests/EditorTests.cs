@@ -38,7 +38,10 @@ namespace WinGDK.Tests
             Assert.True(XPlatformService.SubsystemsInitialized);
             // Editor User Configuration (WinGDK): EditorPlayer, suffix 0815; the settings ask for UniqueModern.
             Assert.Equal("EditorPlayer#0815", XUserService.CurrentUser.Gamertag);
-            Assert.Equal(123456789UL, XUserService.CurrentUser.XUID);
+            // A real-length XUID of 16 digits; the stand-in mute and avoid lists are still made.
+            Assert.Equal(2533274790395904UL, XUserService.CurrentUser.XUID);
+            Assert.Equal(3, XUserService.CurrentUser.MuteList.Length);
+            Assert.Equal(3, XUserService.CurrentUser.AvoidList.Length);
             Assert.Equal(XUserAgeGroup.Adult, XUserService.CurrentUser.AgeGroup);
             Assert.Null(XUserService.CurrentUser.Handle);
             var logs = Path.Combine(_player.PersistentDataPath, "WinGDK", "Logs");

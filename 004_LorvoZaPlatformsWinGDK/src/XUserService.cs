@@ -736,10 +736,10 @@ namespace LorvoZa.Platforms.WinGDK
             XConsole.Log(typeof(XUserService), "Fetching user's mute list");
             if (Application.isEditor)
             {
-                // Builds an upper bound of as many nines as the XUID has digits. For example, a
-                // 4-digit XUID gives 9999. int.Parse overflows past 9 digits, so a real-length
-                // XUID of 16 digits would throw here. With XUID 0 the bound is 9.
-                var rnLengths = int.Parse("".PadRight(CurrentUser.XUID.ToString().Length, '9'));
+                // Builds an upper bound of as many nines as the XUID has digits, at most nine so it
+                // fits an int. For example, a 4-digit XUID gives 9999 and a real-length XUID of 16
+                // digits 999999999. With XUID 0 the bound is 9.
+                var rnLengths = int.Parse("".PadRight(Math.Min(CurrentUser.XUID.ToString().Length, 9), '9'));
                 CurrentUser.MuteList = new[]
                                        {
                                                (ulong) new System.Random().Next(rnLengths),
@@ -780,9 +780,9 @@ namespace LorvoZa.Platforms.WinGDK
             XConsole.Log(typeof(XUserService), "Fetching user's avoid list");
             if (Application.isEditor)
             {
-                // Same bound as for the mute list: one nine per XUID digit. For example, XUID 123
-                // gives 999. It throws if that exceeds int range.
-                var rnLengths = int.Parse("".PadRight(CurrentUser.XUID.ToString().Length, '9'));
+                // Same bound as for the mute list: one nine per XUID digit, at most nine. For example,
+                // XUID 123 gives 999.
+                var rnLengths = int.Parse("".PadRight(Math.Min(CurrentUser.XUID.ToString().Length, 9), '9'));
                 CurrentUser.AvoidList = new[]
                                         {
                                                 (ulong) new System.Random().Next(rnLengths),
