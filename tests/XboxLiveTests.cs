@@ -150,9 +150,13 @@ namespace WinGDK.Tests
             first.SetValue(-5);
             Assert.Null(first.Value);
 
-            var min = New(XStatisticDataType.Double, XStatisticOperator.Min, 10.0);
-            min.SetValue(12.0);
-            Assert.Equal(10.0, min.Value);
+            // With no value yet Min takes the first one, then keeps the lower.
+            var min = New(XStatisticDataType.Double, XStatisticOperator.Min, null);
+            min.SetValue(42.0);
+            Assert.Equal(42.0, min.Value);
+            Assert.True(min.Dirty);
+            min.SetValue(50.0);
+            Assert.Equal(42.0, min.Value);
             min.SetValue(2.5);
             Assert.Equal(2.5, min.Value);
 

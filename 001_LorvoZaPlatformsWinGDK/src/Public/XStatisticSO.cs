@@ -176,7 +176,7 @@ namespace LorvoZa.Platforms.WinGDK.Public
 
         /// <summary>
         /// A missing current value counts as zero, so with Max a first value of -5 compared to 0 is
-        /// dropped.
+        /// dropped. With Min a missing current value takes the incoming value.
         /// </summary>
         private void ProcessNumericOperator<T>(
             ref object incomingValue, 
@@ -203,7 +203,7 @@ namespace LorvoZa.Platforms.WinGDK.Public
                 case XStatisticOperator.Min:
                     // Sets preventUpload when the new value is greater than or equal to the current
                     // one, so SetValue discards it and the lower value is kept.
-                    if (inbound.CompareTo(outbound) >= 0)
+                    if (currentValue != null && inbound.CompareTo(outbound) >= 0)
                         preventUpload = true;
                     
                     incomingValue = inbound;
