@@ -201,8 +201,8 @@ namespace LorvoZa.Platforms.WinGDK.Public
                     incomingValue = inbound;
                     break;
                 case XStatisticOperator.Min:
-                    // Sets preventUpload when the new value is greater than or equal to the current
-                    // one, so SetValue discards it and the lower value is kept.
+                    // Sets preventUpload when there is a current value and the new value is greater
+                    // than or equal to it, so SetValue discards it and the lower value is kept.
                     if (currentValue != null && inbound.CompareTo(outbound) >= 0)
                         preventUpload = true;
                     
