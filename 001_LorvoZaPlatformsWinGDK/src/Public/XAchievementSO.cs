@@ -82,9 +82,9 @@ namespace LorvoZa.Platforms.WinGDK.Public
                         return;
                     }
 
-                    // _friendlyNameO is not updated after a rename, so later edits compare against
-                    // the name from enable time.
+                    // The new name is recorded after the rename, so later passes reach the id checks.
                     assetDataService.RenameAsset(assetPath, assetName);
+                    _friendlyNameO = FriendlyName;
                 }
             }
 
