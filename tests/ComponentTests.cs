@@ -184,6 +184,39 @@ namespace WinGDK.Tests
             });
         }
 
+        [Fact]
+        public void ConsoleOutputTakesLinesFromTheLogThreadWhileTheGameClearsIt()
+        {
+            var errors = new List<string>();
+            var done = "done-" + Guid.NewGuid();
+            var logged = false;
+            // The overlay's memory figures need Windows: XInterop's exception about them is not counted.
+            Application.LogCallback hook = (message, _, type) => { if (type == LogType.Exception && !message.Contains(nameof(XInterop))) lock (errors) errors.Add(message); };
+            EventHandler<string> written = (_, text) => logged |= text.Contains(done);
+            Application.logMessageReceived += hook;
+            XLog.Log += written;
+            try
+            {
+                WithOverlay(overlay =>
+                {
+                    for (var i = 0; i < 10000; i++) XConsole.Log<ComponentTests>($"race-{i}");
+                    XConsole.Log<ComponentTests>(done);
+                    // The log's thread adds the lines while the game clears and copies them.
+                    Assert.True(_player.RunUntil(() => { XConsoleOutput.Clear(); return logged; }, 100000));
+                    var after = "after-" + Guid.NewGuid();
+                    XConsole.Log<ComponentTests>(after);
+                    Assert.True(_player.RunUntil(() => overlay.m_ConsoleOutput.m_ConsoleOutput.text.Contains(after)));
+                });
+            }
+            finally
+            {
+                Application.logMessageReceived -= hook;
+                XLog.Log -= written;
+            }
+
+            lock (errors) Assert.Empty(errors);
+        }
+
         /// <summary>A program on PATH that runs until killed: sc.exe says RUNNING, then STOPPED, then no such service once deleted.</summary>
         private static (string Name, string File, Process Process) StartService()
         {

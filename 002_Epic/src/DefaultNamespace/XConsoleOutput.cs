@@ -59,13 +59,22 @@ namespace DefaultNamespace
         /// </summary>
         public void Awake() => _instance = this;
 
-        public static void Clear() => _lines.Clear();
+        public static void Clear()
+        {
+            lock (_lines) _lines.Clear();
+        }
 
+        /// <summary>
+        /// Runs on the log's thread; the list is changed under the lock that Update copies it under.
+        /// </summary>
         private static void OnLog(object sender, string text)
         {
             ColorizeLogMessage(ref text);
-            ProcessLogLines(text);
-            TruncateLinesToLimit();
+            lock (_lines)
+            {
+                ProcessLogLines(text);
+                TruncateLinesToLimit();
+            }
         }
 
         public void Update()
