@@ -86,6 +86,26 @@ namespace WinGDK.Tests
             Assert.Equal(0, XboxHost.LeaveSession(Two, name));
         }
 
+        [Fact]
+        public void AnActivityClearThatFailsFaultsItsTask()
+        {
+            var session = Create(new XSessionCreationOptions("GameSession"));
+            try
+            {
+                Assert.True(_player.RunUntil(() => XboxHost.GetActivity(Me) != null));
+                XboxHost.SetConnectivity(false);
+                var task = XAPI.ExecuteEnumeratorAsync(session.ClearActivity());
+                Assert.True(_player.RunUntil(() => task.IsCompleted));
+                Assert.IsType<XException>(task.Exception?.InnerException);
+            }
+            finally
+            {
+                XboxHost.SetConnectivity(true);
+                _player.Run(XSessionsService.Leave());
+                SDK.XBL.XblMultiplayerClearActivityAsync(XUserService.CurrentUser.UserContext, XPlatformService.Resources.XboxLiveSettings.SCID, _ => { });
+            }
+        }
+
         private XSession[] Query(Action<XSessionQueryBuilder> configure)
         {
             XSession[] found = null;

@@ -125,18 +125,18 @@ namespace LorvoZa.Platforms.WinGDK
             invokerWithHandler(
                 hresult =>
                 {
-                    // The result is stored before the check, because a throw from
-                    // EnsureSuccessfulHResult would otherwise leave the coroutine waiting forever.
+                    // Only the result is stored here; the check below runs in the coroutine, so its
+                    // exception reaches the caller instead of the runtime's dispatch.
                     asyncResult = hresult;
-
-                    // The check throws an exception if the result is a failed result.
-                    // This method application must be fail-fast since WinGDK is highly asynchronous.
-                    EnsureSuccessfulHResult(hresult, errorMessage);
                 });
 
             // The wait polls once per frame on Unity's side. If the handler is never called, this
             // coroutine never ends.
             yield return new WaitUntil(() => asyncResult.HasValue);
+
+            // The check throws an exception if the result is a failed result.
+            // This method application must be fail-fast since WinGDK is highly asynchronous.
+            EnsureSuccessfulHResult(asyncResult.Value, errorMessage);
         }
 
         /// <summary>

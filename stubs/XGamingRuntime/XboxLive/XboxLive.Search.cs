@@ -234,7 +234,7 @@ namespace Unity.XGamingRuntime
 
             public static void XblMultiplayerClearActivityAsync(XblContextHandle context, string scid, Action<int> completion)
             {
-                int hr = context == null || string.IsNullOrEmpty(scid) ? HR.E_INVALIDARG : HR.S_OK;
+                int hr = context == null || string.IsNullOrEmpty(scid) ? HR.E_INVALIDARG : !Online ? HR.E_NETWORK_UNREACHABLE : HR.S_OK;
                 if (hr == HR.S_OK)
                     lock (Gate)
                         if (Activities.TryGetValue(context.Xuid, out var r) && string.Equals(r.Scid, scid, StringComparison.OrdinalIgnoreCase))
