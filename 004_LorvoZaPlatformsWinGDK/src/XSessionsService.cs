@@ -906,8 +906,14 @@ namespace LorvoZa.Platforms.WinGDK
                 "Unable to query for search handles.");
 
             // Limit the amount of search handles based on the query max entries limit.
+            // The handles cut off are closed here; ProcessSearchHandles closes the ones kept.
             if (query.MaxEntries != 0 && searchHandles != null && searchHandles.Length > query.MaxEntries)
             {
+                foreach (var searchHandle in searchHandles.Skip((int)query.MaxEntries))
+                {
+                    SDK.XBL.XblMultiplayerSearchHandleCloseHandle(searchHandle);
+                }
+
                 searchHandles = searchHandles.Take((int)query.MaxEntries).ToArray();
             }
 
