@@ -257,9 +257,10 @@ namespace LorvoZa.Platforms.WinGDK
                 XConsole.Log<XSession>("Session members refreshed. :: {0}", (Members?.Length ?? 0) > 0 ? string.Join(", ", Members.Select(x => x?.Gamertag)) : "None");
 
                 // A successful read can still leave members null. This is reported as success with
-                // nothing added.
+                // an empty member list and nothing added.
                 if (Members == null)
                 {
+                    Members = Array.Empty<XblMultiplayerSessionMember>();
                     return true;
                 }
 
