@@ -1127,9 +1127,10 @@ namespace LorvoZa.Platforms.WinGDK
             );
 
             // A change number with no actual difference keeps the current handle. The fetched
-            // handle is not used.
+            // handle is closed unused.
             if (comparision == XblMultiplayerSessionChangeTypes.None)
             {
+                SDK.XBL.XblMultiplayerSessionCloseHandle(sessionHandle);
                 XConsole.Log<XSession>("Session comparision yielded that no changes were made.");
                 yield break;
             }
