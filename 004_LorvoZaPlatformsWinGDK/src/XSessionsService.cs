@@ -640,6 +640,8 @@ namespace LorvoZa.Platforms.WinGDK
                 return;
             }
 
+            XPlatformService.ProtocolActivation -= OnProtocolActivation;
+
             // A null token means registration never happened, so there is nothing to unregister.
             if (_gameInviteSubscription == null)
             {
