@@ -98,33 +98,32 @@ namespace LorvoZa.Platforms.WinGDK
             }
 
             /// <summary>
-            /// The handle is declared as a 32-bit value, which is narrower than a pointer in a
-            /// 64-bit process.
+            /// The key's 32-bit value; as a handle it is sign-extended to the width of a pointer.
             /// </summary>
             public const UInt32 HKEY_LOCAL_MACHINE = 0x80000002;
 
             [DllImport("Advapi32.dll", EntryPoint = "RegCloseKey")]
-            public static extern UInt32 RegCloseKey(UInt32 hKey);
+            public static extern UInt32 RegCloseKey(IntPtr hKey);
 
             [DllImport("Advapi32.dll", EntryPoint = "RegCreateKeyEx")]
             public static extern UInt32 RegCreateKeyEx(
-                UInt32 hKey,
+                IntPtr hKey,
                 String lpSubKey,
                 UInt32 reserved,
                 String lpClass,
                 UInt32 dwOptions,
                 UInt32 samDesired,
                 UInt32 lpSecurityAttributes,
-                out UInt32 phkResult,
+                out IntPtr phkResult,
                 out UInt32 lpdwDisposition);
 
             [DllImport("Advapi32.dll", EntryPoint = "RegOpenKeyEx")]
             public static extern UInt32 RegOpenKeyEx(
-                UInt32 hKey,
+                IntPtr hKey,
                 String lpSubKey,
                 UInt32 ulOptions,
                 UInt32 samDesired,
-                out UInt32 phkResult);
+                out IntPtr phkResult);
 
             /// <summary>
             /// lpcbData is in bytes, not characters, and holds the written size on return. The
@@ -132,7 +131,7 @@ namespace LorvoZa.Platforms.WinGDK
             /// </summary>
             [DllImport("Advapi32.dll", EntryPoint = "RegQueryValueEx")]
             public static extern uint RegQueryValueEx(
-                UInt32 hKey,
+                IntPtr hKey,
                 String lpValueName,
                 UInt32 lpReserved,
                 ref UInt32 lpType,

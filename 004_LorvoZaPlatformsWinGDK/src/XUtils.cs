@@ -212,13 +212,13 @@ namespace LorvoZa.Platforms.WinGDK
         /// step fails.
         /// </summary>
         public static string GetRegKey(uint inHive, string inKeyName, string inPropertyName) {
-            uint hkey = 0;
+            IntPtr hkey = IntPtr.Zero;
             uint status = 0;
             try {
 
                 // The key handle is opened here and is always closed in the finally block below,
                 // so every path must exit through that block.
-                status = XInterop.Advapi32.RegOpenKeyEx(inHive, inKeyName, 0, 0x0101u, out hkey);
+                status = XInterop.Advapi32.RegOpenKeyEx(new IntPtr(unchecked((int) inHive)), inKeyName, 0, 0x0101u, out hkey);
                 switch (status) {
                     case XInterop.ERROR_FILE_NOT_FOUND:
                         break;
@@ -253,7 +253,7 @@ namespace LorvoZa.Platforms.WinGDK
             }catch (Exception e) {
                 XConsole.LogWarning(typeof(XUtils), $"Failed to get key: {e.Message}");
             } finally {
-                if (hkey != 0) {
+                if (hkey != IntPtr.Zero) {
                     status = XInterop.Advapi32.RegCloseKey(hkey);
                     if (status != XInterop.ERROR_SUCCESS) {
                         XConsole.LogWarning(typeof(XUtils), "CloseKey (Query) failed " + status + ": " + FormatMessage(status));
