@@ -24,8 +24,8 @@ namespace LorvoZa.Platforms.WinGDK
 
         public IEnumerator LoadSessionHandle(bool forceReload = false, Action<int> callback = null)
         {
-            // A loaded handle is reused unless forceReload is set. A forced reload replaces
-            // SessionHandle without closing the old one.
+            // A loaded handle is reused unless forceReload is set. A forced reload closes the old
+            // handle once the new one is loaded.
             if (SessionHandle is not null && !forceReload)
                 yield break;
 
@@ -53,6 +53,9 @@ namespace LorvoZa.Platforms.WinGDK
                 callback?.Invoke(handleResult);
                 yield break;
             };
+
+            if (this.SessionHandle is not null)
+                XBL.XblMultiplayerSessionCloseHandle(this.SessionHandle);
 
             this.SessionHandle = sessionHandle;
             XConsole.Log<XSessionsService>($"Loaded the session by the session handle metadata.");
