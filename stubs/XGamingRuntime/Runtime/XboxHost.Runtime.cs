@@ -45,7 +45,8 @@ namespace Unity.XGamingRuntime
 
         /// <summary>
         /// The network comes up (InternetAccess) or drops (None). A change raises the registered connectivity
-        /// handlers on the next task queue dispatch. While it is down, reading the title's achievements fails.
+        /// handlers on the next task queue dispatch. While it is down, reading the title's achievements or a user's
+        /// statistics fails.
         /// </summary>
         public static void SetConnectivity(bool connected) =>
             SDK.ChangeConnectivity(connected ? XNetworkingConnectivityLevelHint.InternetAccess : XNetworkingConnectivityLevelHint.None);

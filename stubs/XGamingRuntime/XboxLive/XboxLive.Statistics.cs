@@ -1,4 +1,5 @@
-// Stand-in for Xbox Live: not the real service. Statistics (kept per user by name), in-game events (an
+// Stand-in for Xbox Live: not the real service. Statistics (kept per user by name; reading them fails while
+// the network is down, as XboxHost.SetConnectivity(false) makes it), in-game events (an
 // event's dimensions and measurements set the statistics of the same name; the title's stat rules are not
 // rebuilt), the tracking of statistics with its change handler, and leaderboards that rank the users'
 // values of a statistic.
@@ -222,6 +223,11 @@ namespace Unity.XGamingRuntime
                     Done(() => completion(HR.E_INVALIDARG, null));
                     return;
                 }
+                if (!Online)
+                {
+                    Done(() => completion(HR.E_NETWORK_UNREACHABLE, null));
+                    return;
+                }
                 var result = ReadStatistics(xboxUserId, scid, new[] { statisticName });
                 Done(() => completion(HR.S_OK, result));
             }
@@ -232,6 +238,11 @@ namespace Unity.XGamingRuntime
                 if (context == null || string.IsNullOrEmpty(scid) || statisticNames == null || statisticNames.Length == 0)
                 {
                     Done(() => completion(HR.E_INVALIDARG, null));
+                    return;
+                }
+                if (!Online)
+                {
+                    Done(() => completion(HR.E_NETWORK_UNREACHABLE, null));
                     return;
                 }
                 var result = ReadStatistics(xboxUserId, scid, statisticNames);
