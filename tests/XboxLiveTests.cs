@@ -119,6 +119,28 @@ namespace WinGDK.Tests
         }
 
         [Fact]
+        public void FetchWhileTheNetworkIsDownEndsWithoutAStatistic()
+        {
+            var called = false;
+            XboxHost.SetConnectivity(false);
+            try { _player.Run(XStatisticsService.Fetch("Level", _ => called = true)); }
+            finally { XboxHost.SetConnectivity(true); }
+            Assert.False(called);
+        }
+
+        [Fact]
+        public void PullWhileTheNetworkIsDownKeepsTheLocalValues()
+        {
+            GiveEveryStatisticAValue();
+            var level = Stat("Level").Value;
+            XboxHost.SetConnectivity(false);
+            try { _player.Run(XStatisticsService.Sync(XStatisticSyncMethod.Pull)); }
+            finally { XboxHost.SetConnectivity(true); }
+            Assert.Equal(level, Stat("Level").Value);
+            Assert.Contains(_log, m => m.Contains("The xbox live server didn't send a statistic result for the statistic 'Level'."));
+        }
+
+        [Fact]
         public void OperatorsMergeNumbersAndRefuseBooleansAndTexts()
         {
             XStatisticSO New(XStatisticDataType type, XStatisticOperator op, object start)

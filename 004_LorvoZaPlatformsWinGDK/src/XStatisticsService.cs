@@ -88,8 +88,10 @@ namespace LorvoZa.Platforms.WinGDK {
                 errorMessage: "Unable to get the user statistics."
                 );
 
-            // Assumes the async call set result; if the callback never assigns it, this line
-            // throws a NullReferenceException.
+            // A failed call never assigns result; onResult is then not called, as when inactive.
+            if (result == null)
+                yield break;
+
             if (XUserService.CurrentUser.XUID != result.XboxUserId)
                 throw new InvalidDataException("Received a statistic for a different user than the current user.");
 
@@ -125,6 +127,9 @@ namespace LorvoZa.Platforms.WinGDK {
                 errorMessage: "Unable to get the user statistic."
                 );
             
+            if (result == null)
+                yield break;
+
             if (XUserService.CurrentUser.XUID != result.XboxUserId)
                 throw new InvalidDataException("Received a statistic for a different user than the current user.");
 
