@@ -12,7 +12,7 @@ namespace LorvoZa.Platforms.WinGDK {
         private static bool Initialized { get; set; }
         private static bool Enabled { get; set; }
 
-        private static event EventHandler<XblStatistic> StatisticsAcknowledged;
+        public static event EventHandler<XblStatistic> StatisticsAcknowledged;
 
         public static void Initialize() {
             try {
