@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using LorvoZa.Platforms.WinGDK;
 using LorvoZa.Platforms.WinGDK.Public;
@@ -116,6 +117,15 @@ namespace WinGDK.Tests
             XblStatistic fetched = null;
             _player.Run(XStatisticsService.Fetch("Level", s => fetched = s));
             Assert.Equal(value, fetched.ReadValue());
+        }
+
+        [Fact]
+        public void ServerNumbersReadTheSameUnderACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal(1.5, new XblStatistic { StatisticName = "Rule", StatisticType = "Double", Value = "1.5" }.ReadValue()); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]

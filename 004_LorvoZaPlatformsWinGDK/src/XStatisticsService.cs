@@ -2,6 +2,7 @@ using LorvoZa.Platforms.WinGDK;
 using Newtonsoft.Json;
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Unity.XGamingRuntime;
@@ -318,13 +319,13 @@ namespace LorvoZa.Platforms.WinGDK {
                     }
                 }
 
-                // The parses use the current culture, so a decimal value written with '.' can fail
-                // under a culture that uses ',' and fall through to the catch.
+                // The parses use the invariant culture, as the server writes numbers with '.',
+                // whatever the player's culture.
                 return type switch {
-                    XStatisticDataType.Integer => int.Parse(stat.Value),
-                    XStatisticDataType.Double => double.Parse(stat.Value),
-                    XStatisticDataType.Decimal => decimal.Parse(stat.Value),
-                    XStatisticDataType.Float => float.Parse(stat.Value),
+                    XStatisticDataType.Integer => int.Parse(stat.Value, CultureInfo.InvariantCulture),
+                    XStatisticDataType.Double => double.Parse(stat.Value, CultureInfo.InvariantCulture),
+                    XStatisticDataType.Decimal => decimal.Parse(stat.Value, CultureInfo.InvariantCulture),
+                    XStatisticDataType.Float => float.Parse(stat.Value, CultureInfo.InvariantCulture),
                     XStatisticDataType.Boolean => bool.Parse(stat.Value),
                     XStatisticDataType.String => stat.Value,
                     _ => stat.Value
