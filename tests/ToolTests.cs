@@ -300,7 +300,7 @@ namespace WinGDK.Tests
 
             var build = new XBuildSettings { Release = 2, Submission = 1, QARound = 5, BuildNumber = 7 };
             Assert.Equal("2.1.5.7", build.GetReleaseVersion());
-            Assert.Equal($"{DateTime.Now.Year}.{DateTime.Now.Month}.{DateTime.Now.Day}05.0", build.GetStoreVersion());
+            Assert.Equal($"{DateTime.Now.Year}.{DateTime.Now.Month}.{DateTime.Now.Day}07.0", build.GetStoreVersion());
         }
 
         [Fact]

@@ -181,13 +181,13 @@ namespace LorvoZa.Platforms.WinGDK
                 throw new InvalidDataException("Building index cannot be greater than 99. The GDK version is automatically generated based on the Building Index. i.e. YYYY.M.DDBB.0, where BB is the build index.");
             } else {
                 string year = DateTime.Now.Year.ToString("0000");
-                // The two-digit slot is filled from QARound, not BuildNumber; for 2024-03-07 and
-                // QARound 5 the result is "2024.3.705.0".
-                string qaRound = settings.QARound.ToString("00");
+                // The two-digit slot is filled from BuildNumber; for 2024-03-07 and BuildNumber 5
+                // the result is "2024.3.705.0".
+                string buildNumber = settings.BuildNumber.ToString("00");
                 int day = DateTime.Now.Day;
                 int month = DateTime.Now.Month;
 
-                return $"{year}.{month}.{day}{qaRound}.0";
+                return $"{year}.{month}.{day}{buildNumber}.0";
             }
         }
 
