@@ -53,15 +53,17 @@ namespace LorvoZa.Platforms.WinGDK {
 
             XConsole.Log(typeof(XRichPresenceService), "Fetching the device records from presence handle.");
             XblPresenceDeviceRecord[] deviceRecords = null;
-            // The handle is already open from here on, yet these early exits return without
-            // closing it; only the try block below has a finally that closes it.
+            // The handle is already open from here on, so these early exits close it themselves;
+            // the try block below has a finally that closes it.
             if(!XAPI.TryExecute(() => XblPresenceRecordGetDeviceRecords(xblPresenceRecordHandle, ref deviceRecords), $"Unable to get device records from presence record handle.")) {
+                XblPresenceRecordCloseHandle(xblPresenceRecordHandle);
                 Fetching = false;
                 callback.Invoke(null);
                 yield break;
             }
             if(deviceRecords == null) {
                 XConsole.LogWarning(typeof(XRichPresenceService), $"Fetching device records yielded success, but device records are still null.");
+                XblPresenceRecordCloseHandle(xblPresenceRecordHandle);
                 Fetching = false;
                 callback.Invoke(null);
                 yield break;
