@@ -77,6 +77,18 @@ namespace WinGDK.Tests
         }
 
         [Fact]
+        public void OfflineMappingCountsAsLoadedAndRaisesTheChange()
+        {
+            Assert.True(_player.RunUntil(() => XAchievementSystem.AchievementsLoaded));
+            var changed = 0;
+            EventHandler count = (_, _) => changed++;
+            XAchievementSystem.AchievementsChanged += count;
+            try { _player.Run(XAchievementSystem.Load()); }
+            finally { XAchievementSystem.AchievementsChanged -= count; }
+            Assert.Equal(1, changed);
+        }
+
+        [Fact]
         public void AchievementsAreMappedOfflineAndAnUnlockMakesNoServiceCall()
         {
             Assert.True(_player.RunUntil(() => Logged(() => XAchievementSystem.IsAchievementUnlocked("CHAMPION")).Count == 0));

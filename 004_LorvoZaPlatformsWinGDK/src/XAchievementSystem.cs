@@ -60,6 +60,8 @@ namespace LorvoZa.Platforms.WinGDK
                 // ReSharper disable once IteratorMethodResultIsIgnored
                 MapOfflineAchievements();
 
+                AchievementsChanged?.Invoke(XPlatformService.GetNullable(), EventArgs.Empty);
+                AchievementsLoaded = true;
                 yield break;
             }
 
