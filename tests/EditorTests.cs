@@ -95,7 +95,7 @@ namespace WinGDK.Tests
             var unlock = Logged(() => XAchievementSystem.UnlockAchievement("CHAMPION"));
 
             Assert.Contains(unlock, m => m.Contains("Internal ID CHAMPION :: Xbox Live ID 3"));
-            Assert.False(XAchievementSystem.IsAchievementUnlocked("CHAMPION"));
+            Assert.True(XAchievementSystem.IsAchievementUnlocked("CHAMPION"));
             Assert.Contains(Logged(() => XAchievementSystem.UnlockAchievement("NO_SUCH_ACHIEVEMENT")), m => m.Contains("could not found"));
         }
 

@@ -191,7 +191,8 @@ namespace LorvoZa.Platforms.WinGDK
 
         /// <summary>
         /// Does nothing when the id is not cached or already unlocked; otherwise the online update
-        /// runs as a coroutine and the cached status changes only once it succeeds.
+        /// runs as a coroutine and the cached status changes only once it succeeds. In the editor
+        /// the cached status changes at once, with no online update.
         /// </summary>
         public static void UnlockAchievement(string achievementId)
         {
@@ -217,6 +218,8 @@ namespace LorvoZa.Platforms.WinGDK
             {
                 XConsole.Log(typeof(XAchievementSystem), "Achievement unlock triggered successfully :: Skipped Xbox Live interaction in Editor.");
                 XConsole.Log(typeof(XAchievementSystem), $"Achievement Data :: Internal ID {map.AchievementID} :: Xbox Live ID {map.XAchievementID}");
+                map.Status = XCachedAchievementStatus.Unlocked;
+                AchievementsChanged?.Invoke(XPlatformService.GetNullable(), EventArgs.Empty);
                 return;
             }
 
