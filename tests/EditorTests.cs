@@ -79,13 +79,12 @@ namespace WinGDK.Tests
         [Fact]
         public void OfflineMappingCountsAsLoadedAndRaisesTheChange()
         {
-            Assert.True(_player.RunUntil(() => XAchievementSystem.AchievementsLoaded));
             var changed = 0;
             EventHandler count = (_, _) => changed++;
             XAchievementSystem.AchievementsChanged += count;
             try { _player.Run(XAchievementSystem.Load()); }
             finally { XAchievementSystem.AchievementsChanged -= count; }
-            Assert.Equal(1, changed);
+            Assert.Equal((true, 1), (XAchievementSystem.AchievementsLoaded, changed));
         }
 
         [Fact]
