@@ -77,13 +77,24 @@ namespace WinGDK.Tests
         }
 
         [Fact]
+        public void OfflineMappingCountsAsLoadedAndRaisesTheChange()
+        {
+            var changed = 0;
+            EventHandler count = (_, _) => changed++;
+            XAchievementSystem.AchievementsChanged += count;
+            try { _player.Run(XAchievementSystem.Load()); }
+            finally { XAchievementSystem.AchievementsChanged -= count; }
+            Assert.Equal((true, 1), (XAchievementSystem.AchievementsLoaded, changed));
+        }
+
+        [Fact]
         public void AchievementsAreMappedOfflineAndAnUnlockMakesNoServiceCall()
         {
             Assert.True(_player.RunUntil(() => Logged(() => XAchievementSystem.IsAchievementUnlocked("CHAMPION")).Count == 0));
             var unlock = Logged(() => XAchievementSystem.UnlockAchievement("CHAMPION"));
 
             Assert.Contains(unlock, m => m.Contains("Internal ID CHAMPION :: Xbox Live ID 3"));
-            Assert.False(XAchievementSystem.IsAchievementUnlocked("CHAMPION"));
+            Assert.True(XAchievementSystem.IsAchievementUnlocked("CHAMPION"));
             Assert.Contains(Logged(() => XAchievementSystem.UnlockAchievement("NO_SUCH_ACHIEVEMENT")), m => m.Contains("could not found"));
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using LorvoZa.Platforms.WinGDK;
 using LorvoZa.Platforms.WinGDK.Public;
@@ -116,6 +117,37 @@ namespace WinGDK.Tests
             XblStatistic fetched = null;
             _player.Run(XStatisticsService.Fetch("Level", s => fetched = s));
             Assert.Equal(value, fetched.ReadValue());
+        }
+
+        [Fact]
+        public void ServerNumbersReadTheSameUnderACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal(1.5, new XblStatistic { StatisticName = "Rule", StatisticType = "Double", Value = "1.5" }.ReadValue()); }
+            finally { CultureInfo.CurrentCulture = culture; }
+        }
+
+        [Fact]
+        public void FetchWhileTheNetworkIsDownEndsWithoutAStatistic()
+        {
+            var called = false;
+            XboxHost.SetConnectivity(false);
+            try { _player.Run(XStatisticsService.Fetch("Level", _ => called = true)); }
+            finally { XboxHost.SetConnectivity(true); }
+            Assert.False(called);
+        }
+
+        [Fact]
+        public void PullWhileTheNetworkIsDownKeepsTheLocalValues()
+        {
+            GiveEveryStatisticAValue();
+            var level = Stat("Level").Value;
+            XboxHost.SetConnectivity(false);
+            try { _player.Run(XStatisticsService.Sync(XStatisticSyncMethod.Pull)); }
+            finally { XboxHost.SetConnectivity(true); }
+            Assert.Equal(level, Stat("Level").Value);
+            Assert.Contains(_log, m => m.Contains("The xbox live server didn't send a statistic result for the statistic 'Level'."));
         }
 
         [Fact]
