@@ -61,6 +61,15 @@ namespace WinGDK.Tests
         }
 
         [Fact]
+        public void EngineLogIsNotSentBackToTheConsoleByTheFileCopy()
+        {
+            var marker = "editor-engine-" + Guid.NewGuid();
+            var messages = Logged(() => Debug.LogWarning(marker));
+
+            Assert.Single(messages, m => m.Contains(marker));
+        }
+
+        [Fact]
         public void SavesAreFilesInTheEditorStorage()
         {
             var blob = "editor-" + Guid.NewGuid().ToString("N");

@@ -84,6 +84,7 @@ namespace LorvoZa.Platforms.WinGDK
 			// Before Initialize runs, _settings is null, so Unity logging is on and logging on
 			// other platforms is off unless the WinGDK platform is active.
 			var loggingToUnity = _settings?.LoggingToUnity ?? true;
+			var skipRequested = skipUnityLog;
 			var loggingInOtherPlatforms =
 				(_settings?.LoggingInOtherPlatforms ?? false) ||
 				(XPlatform.HasInstance && XPlatform.IsWinGDKActive);
@@ -93,8 +94,8 @@ namespace LorvoZa.Platforms.WinGDK
 			if (!loggingToUnity || !loggingInOtherPlatforms)
 				skipUnityLog = true;
 
-			// Force Unity logging when running in the editor
-			if (Application.isEditor && skipUnityLog)
+			// Force Unity logging when running in the editor, unless the caller itself asked to skip it
+			if (Application.isEditor && skipUnityLog && !skipRequested)
                 skipUnityLog = false;
 
 			switch (logType) {
