@@ -72,6 +72,17 @@ namespace WinGDK.Tests
             var text = WaitForLogLine("after-" + marker);
             Assert.Single(Regex.Matches(text, "\\] " + Regex.Escape(marker)));
         }
+
+        [Fact]
+        public void XConsoleExceptionIsWrittenToTheFileOnce()
+        {
+            var marker = "exception-" + Guid.NewGuid();
+            XConsole.LogException(new InvalidOperationException(marker));
+            XConsole.Log("after-" + marker);
+
+            var text = WaitForLogLine("after-" + marker);
+            Assert.Single(Regex.Matches(text, "Exception: " + Regex.Escape(marker)));
+        }
     }
 #endif
 

@@ -20,6 +20,12 @@ namespace LorvoZa.Platforms.WinGDK
         private static bool _initialized;
 
         /// <summary>
+        /// Set while LogInternal hands an exception to Unity, which reports it as "Type: message"
+        /// with no prefix that the pattern could match.
+        /// </summary>
+        [ThreadStatic] private static bool _sendingException;
+
+        /// <summary>
         /// Only the first call takes effect; later calls keep the first settings object and do not
         /// subscribe to Unity a second time.
         /// </summary>
@@ -47,7 +53,7 @@ namespace LorvoZa.Platforms.WinGDK
             if (UnityLogTypeToInteger(type) >= UnityLogTypeToInteger(_settings.MinimumLogLevelForUnityLogs)) {
                 // Messages produced by LogInternal come back through this hook; skipping them here
                 // prevents a second copy in the file.
-                if (_unityLogRegex.IsMatch(message)) {
+                if (_sendingException || _unityLogRegex.IsMatch(message)) {
                     return;
                 }
 
@@ -120,8 +126,11 @@ namespace LorvoZa.Platforms.WinGDK
 					// A real Exception goes to Debug.LogException so that its stack trace is kept;
 					// any other object is logged as an error and tagged [ERR] in the file.
 					if (message is Exception exception) {
-						if (!skipUnityLog)
-							Debug.LogException(exception, context);
+						if (!skipUnityLog) {
+							_sendingException = true;
+							try { Debug.LogException(exception, context); }
+							finally { _sendingException = false; }
+						}
 						XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [ERR] {exception}");
 					}
 					else {
