@@ -108,19 +108,17 @@ namespace LorvoZa.Platforms.WinGDK
 				case LogType.Log:
 					if (!skipUnityLog)
 						Debug.Log($"[{DateTime.Now:fff}] {message}", context);
-					// The hh specifier is a 12-hour clock with no AM/PM marker, so 01:00 and 13:00
-					// are written the same way.
-					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [LOG] {message}");
+					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [LOG] {message}");
 					break;
 				case LogType.Warning:
 					if (!skipUnityLog)
 						Debug.LogWarning($"[{DateTime.Now:fff}] {message}", context);
-					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [WRN] {message}");
+					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [WRN] {message}");
 					break;
 				case LogType.Error:
 					if (!skipUnityLog)
 						Debug.LogError($"[{DateTime.Now:fff}] {message}", context);
-					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [ERR] {message}");
+					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [ERR] {message}");
 					break;
 				case LogType.Exception:
 					// A real Exception goes to Debug.LogException so that its stack trace is kept;
@@ -131,24 +129,24 @@ namespace LorvoZa.Platforms.WinGDK
 							try { Debug.LogException(exception, context); }
 							finally { _sendingException = false; }
 						}
-						XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [ERR] {exception}");
+						XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [ERR] {exception}");
 					}
 					else {
 						if (!skipUnityLog)
 							Debug.LogError($"[{DateTime.Now:fff}] {message}", context);
-						XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [ERR] {message}");
+						XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [ERR] {message}");
 					}
 					break;
 				// Assert messages use Debug.LogError on the console and the [ERR] tag in the file.
 				case LogType.Assert:
 					if (!skipUnityLog)
 						Debug.LogError($"[{DateTime.Now:fff}] {message}", context);
-					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [ERR] {message}");
+					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [ERR] {message}");
 					break;
 				default:
 					// The numeric value of the LogType is written as well, so an unmapped value
 					// can be identified.
-					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [UNK] [{(int)logType}:{logType}] {message}");
+					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [UNK] [{(int)logType}:{logType}] {message}");
 					break;
 			}
 		}

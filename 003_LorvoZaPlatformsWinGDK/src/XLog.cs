@@ -296,9 +296,7 @@ namespace LorvoZa.Platforms.WinGDK
 
             try
             {
-                // "hh" is the 12-hour clock with no AM/PM marker, so morning and evening times
-                // look the same.
-                string logLine = $"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [CRITICAL] {text}{Environment.NewLine}";
+                string logLine = $"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [CRITICAL] {text}{Environment.NewLine}";
                 var encryptedData = EncryptText(logLine);
 
                 if (IsEncryptionEnabled)
@@ -347,7 +345,7 @@ namespace LorvoZa.Platforms.WinGDK
             string previousLogfile = Path.Combine(logDir, Application.isEditor ? "XEditorLog.Previous.log" : "XLog.Previous.log");
 
             previousLogfile = _keepPreviousFiles
-                ? Path.Combine(logDir, $"{File.GetCreationTime(logFile):yyyy-MM-dd_hh-mm-ss}.log")
+                ? Path.Combine(logDir, $"{File.GetCreationTime(logFile):yyyy-MM-dd_HH-mm-ss}.log")
                 : previousLogfile;
 
             if (!_keepPreviousFiles && File.Exists(previousLogfile))
