@@ -2,6 +2,7 @@ using LorvoZa.Platforms.WinGDK;
 using Newtonsoft.Json;
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Unity.XGamingRuntime;
@@ -12,7 +13,7 @@ namespace LorvoZa.Platforms.WinGDK {
         private static bool Initialized { get; set; }
         private static bool Enabled { get; set; }
 
-        private static event EventHandler<XblStatistic> StatisticsAcknowledged;
+        public static event EventHandler<XblStatistic> StatisticsAcknowledged;
 
         public static void Initialize() {
             try {
@@ -88,8 +89,10 @@ namespace LorvoZa.Platforms.WinGDK {
                 errorMessage: "Unable to get the user statistics."
                 );
 
-            // Assumes the async call set result; if the callback never assigns it, this line
-            // throws a NullReferenceException.
+            // A failed call never assigns result; onResult is then not called, as when inactive.
+            if (result == null)
+                yield break;
+
             if (XUserService.CurrentUser.XUID != result.XboxUserId)
                 throw new InvalidDataException("Received a statistic for a different user than the current user.");
 
@@ -125,6 +128,9 @@ namespace LorvoZa.Platforms.WinGDK {
                 errorMessage: "Unable to get the user statistic."
                 );
             
+            if (result == null)
+                yield break;
+
             if (XUserService.CurrentUser.XUID != result.XboxUserId)
                 throw new InvalidDataException("Received a statistic for a different user than the current user.");
 
@@ -313,13 +319,13 @@ namespace LorvoZa.Platforms.WinGDK {
                     }
                 }
 
-                // The parses use the current culture, so a decimal value written with '.' can fail
-                // under a culture that uses ',' and fall through to the catch.
+                // The parses use the invariant culture, as the server writes numbers with '.',
+                // whatever the player's culture.
                 return type switch {
-                    XStatisticDataType.Integer => int.Parse(stat.Value),
-                    XStatisticDataType.Double => double.Parse(stat.Value),
-                    XStatisticDataType.Decimal => decimal.Parse(stat.Value),
-                    XStatisticDataType.Float => float.Parse(stat.Value),
+                    XStatisticDataType.Integer => int.Parse(stat.Value, CultureInfo.InvariantCulture),
+                    XStatisticDataType.Double => double.Parse(stat.Value, CultureInfo.InvariantCulture),
+                    XStatisticDataType.Decimal => decimal.Parse(stat.Value, CultureInfo.InvariantCulture),
+                    XStatisticDataType.Float => float.Parse(stat.Value, CultureInfo.InvariantCulture),
                     XStatisticDataType.Boolean => bool.Parse(stat.Value),
                     XStatisticDataType.String => stat.Value,
                     _ => stat.Value
