@@ -113,6 +113,8 @@ namespace LorvoZa.Platforms.WinGDK
             }
             catch (Exception ex)
             {
+                // A key or IV of the wrong length throws after the file is opened; close it again.
+                _stream?.Dispose();
                 UnityEngine.Debug.LogError($"Failed to initialize XLog: {ex}");
             }
         }
