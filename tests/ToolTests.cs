@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -121,6 +122,48 @@ namespace WinGDK.Tests
 
             Assert.Equal(2, XConvertVDF.DeserializeObject<Dictionary<string, JObject>>("\"a\" { \"x\" \"1\" }\n\"b\" { \"y\" \"2\" }").Count);
             Assert.Throws<JsonException>(() => XConvertVDF.DeserializeObject("{ \"a\" \"1\" }"));
+        }
+
+        [Fact]
+        public void VdfReadsALongIdAndADecimalExactly()
+        {
+            var root = XConvertVDF.DeserializeObject("\"root\" { \"id\" \"76561198000000001\" \"rate\" \"0.1\" }")["root"];
+            Assert.Equal((76561198000000001L, 0.1), ((long)root["id"], (double)root["rate"]));
+        }
+
+        [Fact]
+        public void VdfDecimalsUseADotUnderACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal(1.5, (double)XConvertVDF.DeserializeObject("\"Rate\" \"1.5\"")["Rate"]);
+                Assert.Contains("\"1.5\"", XConvertVDF.SerializeObject(new { Rate = 1.5 }));
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
+        }
+
+        [Fact]
+        public void VdfKeepsADoubleSlashInsideAQuotedValue()
+        {
+            var root = XConvertVDF.DeserializeObject("\"root\" // note\n{\n\t\"url\"\t\"https://example.com/a\" // link\n\t\"next\"\t\"1\"\n}\n")["root"];
+            Assert.Equal(("https://example.com/a", 1), ((string)root["url"], (int)root["next"]));
+        }
+
+        [Fact]
+        public void VdfEscapedQuoteBeforeASpaceDoesNotEndTheValue()
+        {
+            var root = XConvertVDF.DeserializeObject("\"root\" { \"say\" \"a \\\"b\\\" c\" \"next\" \"1\" }")["root"];
+            Assert.Equal(("a \"b\" c", 1), ((string)root["say"], (int)root["next"]));
+        }
+
+        [Fact]
+        public void VdfValueWithQuotesAndBackslashesSurvivesTheRoundTrip()
+        {
+            var vdf = XConvertVDF.SerializeObject(new { Build = new { Share = @"\\server\share", Say = "a \"b\"" } });
+            var build = XConvertVDF.DeserializeObject(vdf)["Build"];
+            Assert.Equal((@"\\server\share", "a \"b\""), ((string)build["Share"], (string)build["Say"]));
         }
 
         private const string SteamVdf = @"""lang"" { ""english"" { ""Tokens"" { ""ACH_FIRST_STEPS_NAME"" ""First Steps"" ""ACH_FIRST_STEPS_DESC"" ""Take a step.""

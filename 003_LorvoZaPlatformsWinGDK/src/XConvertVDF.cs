@@ -1,6 +1,7 @@
 #nullable enable
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
@@ -19,8 +20,8 @@ namespace LorvoZa.Platforms.WinGDK
     /// - Proper tab indentation and VDF formatting
     /// - Nested object structures
     /// - Arrays (mapped to VDF numbered indexes)
-    /// - Type conversion (int, float, bool, string)
-    /// - Unescaping of quotes and backslashes when reading
+    /// - Type conversion (integer, decimal, bool, string)
+    /// - Escaping of quotes and backslashes in values when writing, unescaping when reading
     /// </remarks>
     public static class XConvertVDF
     {
@@ -92,8 +93,8 @@ namespace LorvoZa.Platforms.WinGDK
                 if (prop.Value.Type == JTokenType.Null) continue;
 
                 sb.Append(tabs);
-                // Names and values are written without escaping, so a quote or backslash inside
-                // them ends up unescaped in the output.
+                // Names are written without escaping, so a quote or backslash inside them ends up
+                // unescaped in the output; values are escaped as reading unescapes them.
                 sb.Append($"\"{prop.Name}\"");
 
                 switch (prop.Value.Type)
@@ -122,7 +123,7 @@ namespace LorvoZa.Platforms.WinGDK
                             
                             if (item.Type != JTokenType.Object)
                             {
-                                sb.Append($"\t\"{item}\"");
+                                sb.Append($"\t\"{Escape(item)}\"");
                                 sb.AppendLine();
                                 index++;
                             }
@@ -145,26 +146,36 @@ namespace LorvoZa.Platforms.WinGDK
 
                     default:
                         // Scalars are written with JToken's ToString, so true becomes "True" and
-                        // numbers use the current culture's format.
-                        sb.Append($"\t\"{prop.Value}\"");
+                        // numbers use the invariant culture's format.
+                        sb.Append($"\t\"{Escape(prop.Value)}\"");
                         sb.AppendLine();
                         break;
                 }
             }
         }
 
+        /// <summary>
+        /// A value as VDF holds it: invariant culture, with backslashes and quotes escaped.
+        /// </summary>
+        private static string Escape(JToken value)
+        {
+            return FormattableString.Invariant($"{value}").Replace(@"\", @"\\").Replace(@"""", @"\""");
+        }
+
         private static JObject DeserializeToJObject(string vdf)
         {
-            // This removes everything from // to the end of the line, including a // that appears
-            // inside a quoted value such as a URL.
-            vdf = Regex.Replace(vdf, @"//.*", ""); // Remove comment lines starting with //
+            // This removes everything from // to the end of the line; quoted text, found as the
+            // tokens below find it, is matched first and kept, so a // inside a quoted value such
+            // as a URL stays.
+            vdf = Regex.Replace(vdf, @"(""(?:\\.|.)*?""(?=\s|{|}|$))|//.*", "$1"); // Remove comment lines starting with //
 
             var root = new JObject();
             var stack = new Stack<JContainer>();
             stack.Push(root);
 
             // Regex matches tokens. Supports quoted strings or raw non-space text (like true/false or numbers)
-            var tokens = new Regex(@"""(.*?)""(?=\s|{|}|\r|\n|$)|([a-zA-Z0-9_\-\.]+)|([{}])");
+            // An escaped quote inside a quoted string never ends it.
+            var tokens = new Regex(@"""((?:\\.|.)*?)""(?=\s|{|}|\r|\n|$)|([a-zA-Z0-9_\-\.]+)|([{}])");
             var matches = tokens.Matches(vdf);
 
             string? currentKey = null;
@@ -219,11 +230,12 @@ namespace LorvoZa.Platforms.WinGDK
         /// </summary>
         private static JToken ParseValue(string value)
         {
-            // Values are tried in order as int, then float, then bool. So "1" becomes an int,
-            // "1.5" becomes a float parsed with the current culture, and "true" becomes a bool.
+            // Values are tried in order as integer, then decimal, then bool. So "1" becomes an
+            // integer (64-bit ids included), "1.5" becomes a double parsed with the invariant
+            // culture, and "true" becomes a bool.
             // Everything else stays a string with \" and \\ unescaped.
-            if (int.TryParse(value, out int i)) return i;
-            if (float.TryParse(value, out float f)) return f;
+            if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out long i)) return i;
+            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double f)) return f;
             if (bool.TryParse(value, out bool b)) return b;
             return value.Replace(@"\""", @"""").Replace(@"\\", @"\");
         }
