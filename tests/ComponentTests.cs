@@ -327,6 +327,24 @@ namespace WinGDK.Tests
             Assert.Equal("en", LocaleFor(SystemLanguage.Japanese, "ja-JP"));
         }
 
+        [LoadLifecycle(LoadLifecycleEnum.Start)]
+        private sealed class StartSingleton : XSingleton<StartSingleton>
+        {
+        }
+
+        [Fact]
+        public void SingletonDestroyedBeforeItsLifecycleRanEndsWithoutAnException()
+        {
+            var singleton = new GameObject().AddComponent<StartSingleton>();
+            var exceptions = new List<string>();
+            Application.LogCallback hook = (message, _, type) => { if (type == LogType.Exception) exceptions.Add(message); };
+            Application.logMessageReceived += hook;
+            try { Object.DestroyImmediate(singleton.gameObject); }
+            finally { Application.logMessageReceived -= hook; }
+
+            Assert.Empty(exceptions);
+        }
+
         [Fact]
         public void ObserverLoggedTheSceneChangesOfTheBoot()
         {

@@ -97,9 +97,7 @@ namespace LorvoZa.Platforms.WinGDK
 
         protected virtual void OnDestroy()
         {
-            // Reads _instance before the reference check, so this line needs _instance to be set
-            // when any copy is destroyed.
-            XConsole.Log<XSingleton<TSingleton>>($"End Lifecycle :: Destroy :: {_instance.gameObject}");
+            XConsole.Log<XSingleton<TSingleton>>($"End Lifecycle :: Destroy :: {gameObject}");
             // A duplicate destroyed in StartLifecycle must not clear the surviving instance, so
             // only the owner resets the field.
             if (ReferenceEquals(_instance, this)) _instance = null;
