@@ -13,7 +13,7 @@ namespace LorvoZa.Platforms.WinGDK
         /// <param name="a">The <see cref="XSystemLanguage"/>.</param>
         /// <param name="b">The <see cref="SystemLanguage"/> to compare to.</param>
         /// <returns>True if both values are equal, otherwise false.</returns>
-        public static bool Equals(this XSystemLanguage a, SystemLanguage b)
+        public static bool IsEqualTo(this XSystemLanguage a, SystemLanguage b)
         {
             // Casts the Unity value and compares the numbers, so this only holds while both enums
             // share the same underlying values.

@@ -43,7 +43,7 @@ namespace LorvoZa.Platforms.WinGDK
 
             // Lookup order is: the Unity system language, then the current culture's IETF tag,
             // then the parent culture's tag, then the configured default.
-            ISystemLocale locale = XPlatformService.Resources.SystemLocales.Data.FirstOrDefault(x => XSystemLanguageExtension.Equals(x.SystemLanguage, UnityEngine.Application.systemLanguage));
+            ISystemLocale locale = XPlatformService.Resources.SystemLocales.Data.FirstOrDefault(x => x.SystemLanguage.IsEqualTo(UnityEngine.Application.systemLanguage));
 
             if (locale != null)
             {
