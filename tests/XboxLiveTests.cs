@@ -290,6 +290,19 @@ namespace WinGDK.Tests
         }
 
         [Fact]
+        public void LoadAroundAnotherUserStartsAtThatUsersRow()
+        {
+            var users = new[] { Me, Other(0), Other(1), Other(2) };
+            for (var i = 0; i < users.Length; i++) XboxHost.SetStatistic(users[i].Xuid, "FastestRun", 400 - i * 100);
+
+            XLeaderboardTable table = null;
+            _player.Run(XLeaderboardsService.Load("FastestRuns",
+                new XLeaderboardOptions { AroundUser = false, AroundOtherUserXuid = Other(0).Xuid, MaxItems = 1 }, t => table = t));
+
+            Assert.Equal(Other(0).Xuid, Assert.Single(table.Rows).Xuid);
+        }
+
+        [Fact]
         public void SetPresenceThenGetGivesTheTitleRecord()
         {
             var id = "presence-" + Guid.NewGuid().ToString("N");

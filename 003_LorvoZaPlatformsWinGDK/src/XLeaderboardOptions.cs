@@ -9,7 +9,7 @@ namespace LorvoZa.Platforms.WinGDK
     {
         public XLeaderboardType? Type { get; set; }
         public bool? AroundUser { get; set; }
-        public uint? AroundOtherUserXuid { get; set; }
+        public ulong? AroundOtherUserXuid { get; set; }
         public int? AroundRank { get; set; }
         public XLeaderboardSortOrder? Order { get; set; }
         public uint? MaxItems { get; set; }

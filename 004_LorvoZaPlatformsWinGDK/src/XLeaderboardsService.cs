@@ -146,7 +146,7 @@ namespace LorvoZa.Platforms.WinGDK
             XLeaderboardSortOrder sortOrder = runtimeSettings?.Order ?? leaderboardConfiguration.DefaultOrder;
             uint maxItems = runtimeSettings?.MaxItems ?? leaderboardConfiguration.DefaultMaxItems;
             // With no runtime options this is 0, meaning no other user is targeted.
-            uint aroundOtherUserXuid = runtimeSettings?.AroundOtherUserXuid ?? 0;
+            ulong aroundOtherUserXuid = runtimeSettings?.AroundOtherUserXuid ?? 0;
             int aroundRank = runtimeSettings?.AroundRank ?? leaderboardConfiguration.DefaultAroundRank;
             string[] additionalColumns = runtimeSettings?.AdditionalColumns ?? leaderboardConfiguration.DefaultAdditionalColumns;
 
