@@ -35,7 +35,7 @@ namespace LorvoZa.Platforms.WinGDK
 
             // The flag is inverted here compared with the other methods: an external tool gets no
             // completion message at all, and other callers log through XConsole.
-            if (!isExternalTool) Log(string.Format("Done. :: {0}", partnerCenterZipDestination), true);
+            if (!isExternalTool) Log(string.Format("Done. :: {0}", partnerCenterZipDestination));
         }
 
         /// <summary>
