@@ -68,7 +68,7 @@ namespace LorvoZa.Platforms.WinGDK
                 // each entry and each call.
                 if (value.Split(' ')
                         .FirstOrDefault(x =>
-                            new Regex($"(?:^|\b){localeMappingEntry.ShortIETFTag}(?:\b|$)$",
+                            new Regex($@"(?:^|\b){localeMappingEntry.ShortIETFTag}(?:\b|$)$",
                                     RegexOptions.CultureInvariant)
                                 .IsMatch(x)) != null)
                 {
@@ -114,11 +114,14 @@ namespace LorvoZa.Platforms.WinGDK
                           StringComparison.CurrentCultureIgnoreCase)))
                     continue;
 
-                // The region part is checked on its own, so the language can come from one tag and
-                // the region from the other.
-                if (!(string.Equals(ietfTag.Groups[2].Value, current.Groups[2].Value,
+                // The region part must come from the same tag as the language.
+                if (!(string.Equals(ietfTag.Groups[1].Value, current.Groups[1].Value,
+                          StringComparison.CurrentCultureIgnoreCase) &&
+                      string.Equals(ietfTag.Groups[2].Value, current.Groups[2].Value,
                           StringComparison.CurrentCultureIgnoreCase) ||
                       ietfTagAlternative?.Success == true &&
+                      string.Equals(ietfTagAlternative.Groups[1].Value, current.Groups[1].Value,
+                          StringComparison.CurrentCultureIgnoreCase) &&
                       string.Equals(ietfTagAlternative.Groups[2].Value, current.Groups[2].Value,
                           StringComparison.CurrentCultureIgnoreCase)))
                     continue;
