@@ -148,6 +148,7 @@ namespace WinGDK.Tests
             var lines = entries.Select(e => Encoding.UTF8.GetString(
                 aes.CreateDecryptor().TransformFinalBlock(Convert.FromBase64String(e), 0, Convert.FromBase64String(e).Length))).ToList();
             Assert.Contains(lines, l => l.Contains("[XPlatformService] Platform 'WinGDK' booted successfully.") && l.EndsWith(Environment.NewLine));
+            Assert.Equal(string.Concat(lines), XLog.DecryptFile(Path.Combine(data, "WinGDK", "Logs", "XLog.Latest.log"), aes.Key, aes.IV));
         }
     }
 }

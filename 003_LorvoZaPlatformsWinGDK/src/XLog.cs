@@ -230,14 +230,13 @@ namespace LorvoZa.Platforms.WinGDK
         }
 
         /// <summary>
-        /// Decrypts the whole file as a single ciphertext. Files written with encryption contain
-        /// many "."-delimited Base64 entries, so they must be split and Base64-decoded before the
-        /// bytes are passed here.
+        /// Decrypts a file written with encryption: each "."-delimited Base64 entry is its own
+        /// ciphertext, and the decrypted entries are joined in order.
         /// </summary>
         public static string DecryptFile(string filePath, byte[] key, byte[] iv)
         {
-            var encryptedData = File.ReadAllBytes(filePath);
-            return DecryptBytes(encryptedData, key, iv);
+            var encryptedData = File.ReadAllText(filePath).Split('.', StringSplitOptions.RemoveEmptyEntries);
+            return string.Concat(Array.ConvertAll(encryptedData, entry => DecryptBytes(Convert.FromBase64String(entry), key, iv)));
         }
 
         private static string DecryptBytes(byte[] encryptedData, byte[] key, byte[] iv)
