@@ -20,6 +20,12 @@ namespace LorvoZa.Platforms.WinGDK
         private static bool _initialized;
 
         /// <summary>
+        /// Set while LogInternal hands an exception to Unity, which reports it as "Type: message"
+        /// with no prefix that the pattern could match.
+        /// </summary>
+        [ThreadStatic] private static bool _sendingException;
+
+        /// <summary>
         /// Only the first call takes effect; later calls keep the first settings object and do not
         /// subscribe to Unity a second time.
         /// </summary>
@@ -47,7 +53,7 @@ namespace LorvoZa.Platforms.WinGDK
             if (UnityLogTypeToInteger(type) >= UnityLogTypeToInteger(_settings.MinimumLogLevelForUnityLogs)) {
                 // Messages produced by LogInternal come back through this hook; skipping them here
                 // prevents a second copy in the file.
-                if (_unityLogRegex.IsMatch(message)) {
+                if (_sendingException || _unityLogRegex.IsMatch(message)) {
                     return;
                 }
 
@@ -84,6 +90,7 @@ namespace LorvoZa.Platforms.WinGDK
 			// Before Initialize runs, _settings is null, so Unity logging is on and logging on
 			// other platforms is off unless the WinGDK platform is active.
 			var loggingToUnity = _settings?.LoggingToUnity ?? true;
+			var skipRequested = skipUnityLog;
 			var loggingInOtherPlatforms =
 				(_settings?.LoggingInOtherPlatforms ?? false) ||
 				(XPlatform.HasInstance && XPlatform.IsWinGDKActive);
@@ -93,52 +100,53 @@ namespace LorvoZa.Platforms.WinGDK
 			if (!loggingToUnity || !loggingInOtherPlatforms)
 				skipUnityLog = true;
 
-			// Force Unity logging when running in the editor
-			if (Application.isEditor && skipUnityLog)
+			// Force Unity logging when running in the editor, unless the caller itself asked to skip it
+			if (Application.isEditor && skipUnityLog && !skipRequested)
                 skipUnityLog = false;
 
 			switch (logType) {
 				case LogType.Log:
 					if (!skipUnityLog)
 						Debug.Log($"[{DateTime.Now:fff}] {message}", context);
-					// The hh specifier is a 12-hour clock with no AM/PM marker, so 01:00 and 13:00
-					// are written the same way.
-					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [LOG] {message}");
+					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [LOG] {message}");
 					break;
 				case LogType.Warning:
 					if (!skipUnityLog)
 						Debug.LogWarning($"[{DateTime.Now:fff}] {message}", context);
-					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [WRN] {message}");
+					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [WRN] {message}");
 					break;
 				case LogType.Error:
 					if (!skipUnityLog)
 						Debug.LogError($"[{DateTime.Now:fff}] {message}", context);
-					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [ERR] {message}");
+					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [ERR] {message}");
 					break;
 				case LogType.Exception:
 					// A real Exception goes to Debug.LogException so that its stack trace is kept;
 					// any other object is logged as an error and tagged [ERR] in the file.
 					if (message is Exception exception) {
-						if (!skipUnityLog)
-							Debug.LogException(exception, context);
-						XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [ERR] {exception}");
+						if (!skipUnityLog) {
+							_sendingException = true;
+							try { Debug.LogException(exception, context); }
+							finally { _sendingException = false; }
+						}
+						XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [ERR] {exception}");
 					}
 					else {
 						if (!skipUnityLog)
 							Debug.LogError($"[{DateTime.Now:fff}] {message}", context);
-						XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [ERR] {message}");
+						XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [ERR] {message}");
 					}
 					break;
 				// Assert messages use Debug.LogError on the console and the [ERR] tag in the file.
 				case LogType.Assert:
 					if (!skipUnityLog)
 						Debug.LogError($"[{DateTime.Now:fff}] {message}", context);
-					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [ERR] {message}");
+					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [ERR] {message}");
 					break;
 				default:
 					// The numeric value of the LogType is written as well, so an unmapped value
 					// can be identified.
-					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [UNK] [{(int)logType}:{logType}] {message}");
+					XLog.AppendLog($"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [UNK] [{(int)logType}:{logType}] {message}");
 					break;
 			}
 		}

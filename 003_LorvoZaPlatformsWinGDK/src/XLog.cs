@@ -113,6 +113,8 @@ namespace LorvoZa.Platforms.WinGDK
             }
             catch (Exception ex)
             {
+                // A key or IV of the wrong length throws after the file is opened; close it again.
+                _stream?.Dispose();
                 UnityEngine.Debug.LogError($"Failed to initialize XLog: {ex}");
             }
         }
@@ -228,14 +230,13 @@ namespace LorvoZa.Platforms.WinGDK
         }
 
         /// <summary>
-        /// Decrypts the whole file as a single ciphertext. Files written with encryption contain
-        /// many "."-delimited Base64 entries, so they must be split and Base64-decoded before the
-        /// bytes are passed here.
+        /// Decrypts a file written with encryption: each "."-delimited Base64 entry is its own
+        /// ciphertext, and the decrypted entries are joined in order.
         /// </summary>
         public static string DecryptFile(string filePath, byte[] key, byte[] iv)
         {
-            var encryptedData = File.ReadAllBytes(filePath);
-            return DecryptBytes(encryptedData, key, iv);
+            var encryptedData = File.ReadAllText(filePath).Split('.', StringSplitOptions.RemoveEmptyEntries);
+            return string.Concat(Array.ConvertAll(encryptedData, entry => DecryptBytes(Convert.FromBase64String(entry), key, iv)));
         }
 
         private static string DecryptBytes(byte[] encryptedData, byte[] key, byte[] iv)
@@ -296,9 +297,7 @@ namespace LorvoZa.Platforms.WinGDK
 
             try
             {
-                // "hh" is the 12-hour clock with no AM/PM marker, so morning and evening times
-                // look the same.
-                string logLine = $"{DateTime.Now:yyyy.MM.dd hh:mm:ss.fff} - [CRITICAL] {text}{Environment.NewLine}";
+                string logLine = $"{DateTime.Now:yyyy.MM.dd HH:mm:ss.fff} - [CRITICAL] {text}{Environment.NewLine}";
                 var encryptedData = EncryptText(logLine);
 
                 if (IsEncryptionEnabled)
@@ -347,7 +346,7 @@ namespace LorvoZa.Platforms.WinGDK
             string previousLogfile = Path.Combine(logDir, Application.isEditor ? "XEditorLog.Previous.log" : "XLog.Previous.log");
 
             previousLogfile = _keepPreviousFiles
-                ? Path.Combine(logDir, $"{File.GetCreationTime(logFile):yyyy-MM-dd_hh-mm-ss}.log")
+                ? Path.Combine(logDir, $"{File.GetCreationTime(logFile):yyyy-MM-dd_HH-mm-ss}.log")
                 : previousLogfile;
 
             if (!_keepPreviousFiles && File.Exists(previousLogfile))
