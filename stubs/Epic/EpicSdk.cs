@@ -1,4 +1,4 @@
-// Stand-in for the parts of the Epic Online Services C# SDK that 002_Epic's Epic.OnlineServices files use
+// Stand-in for the parts of the Epic Online Services C# SDK that the package's Epic.OnlineServices files use
 // and do not hold: Result (AndroidBindings.EOS_Initialize's return), ProductUserId and Utf8String (fields of
 // the achievement option structs), Achievements.UnlockedAchievementInternal (read by UnlockedAchievement.Set)
 // and Platform.AndroidInitializeOptionsInternal (passed by ref to EOS_Initialize).
