@@ -112,30 +112,4 @@ namespace LorvoZa.Platforms.WinGDK
             });
         }
     }
-
-
-
-    public class XRichPresence
-    {
-        public string CurrentPresence { get; set; }
-        public XblPresenceTitleRecord Record { get; set; }
-
-        public override string ToString()
-        {
-            // If Record is null, only the separator and presence are shown.
-            return $"{Record?.TitleName} - {CurrentPresence}";
-        }
-    }
-    public class XSaveProviderResult
-    {
-
-        public XSaveProviderResult(int hResult, XGameSaveProviderHandle handle)
-        {
-            HResult = hResult;
-            Handle = handle;
-        }
-
-        public int HResult { get; }
-        public XGameSaveProviderHandle Handle { get; }
-    }
 }
