@@ -649,7 +649,7 @@ namespace LorvoZa.Platforms.WinGDK
 
             bool? success = null;
             XblMultiplayerSessionHandle newHandle = null;
-            var handleResult = 0;
+            var hresult = 0;
 
             yield return XAPI.TryExecuteAsync<XblMultiplayerSessionHandle>(
                 resolve =>
@@ -662,7 +662,7 @@ namespace LorvoZa.Platforms.WinGDK
                         {
                             // Keep the raw HRESULT so onFail can report it, because the completion
                             // callback below only receives a success flag.
-                            resolve(handleResult = hr, r);
+                            resolve(hresult = hr, r);
                         });
                 },
                 (x, y) =>
@@ -677,7 +677,7 @@ namespace LorvoZa.Platforms.WinGDK
             // failure.
             if (!success.GetValueOrDefault())
             {
-                onFail?.Invoke(handleResult);
+                onFail?.Invoke(hresult);
                 yield break;
             }
 

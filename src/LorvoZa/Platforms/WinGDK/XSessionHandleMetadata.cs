@@ -32,12 +32,12 @@ namespace LorvoZa.Platforms.WinGDK
             bool                                success = false;
             // Stays 0 unless the native callback runs; on failure the callback gets this result
             // code.
-            int                                 handleResult = 0;
+            int                                 hresult = 0;
             XblMultiplayerSessionHandle         sessionHandle = null;
 
             yield return XAPI.TryExecuteAsync<XblMultiplayerSessionHandle>(
                 (resolve) => XBL.XblMultiplayerGetSessionByHandleAsync(XUserService.CurrentUser.UserContext, this.SessionHandleMetadata,
-                    (hr, result) => resolve(handleResult = hr, result)),
+                    (hr, result) => resolve(hresult = hr, result)),
                 (x, result) =>
                 {
                     sessionHandle = result;
@@ -50,7 +50,7 @@ namespace LorvoZa.Platforms.WinGDK
             if (!success)
             {
                 // The callback only runs on failure; success is seen through SessionHandle.
-                callback?.Invoke(handleResult);
+                callback?.Invoke(hresult);
                 yield break;
             };
 
