@@ -1121,14 +1121,14 @@ namespace LorvoZa.Platforms.WinGDK
                 yield break;
             }
 
-            var comparision = SDK.XBL.XblMultiplayerSessionCompare(
+            var comparison = SDK.XBL.XblMultiplayerSessionCompare(
                 Handle.Value,
                 sessionHandle
             );
 
             // A change number with no actual difference keeps the current handle. The fetched
             // handle is closed unused.
-            if (comparision == XblMultiplayerSessionChangeTypes.None)
+            if (comparison == XblMultiplayerSessionChangeTypes.None)
             {
                 SDK.XBL.XblMultiplayerSessionCloseHandle(sessionHandle);
                 XConsole.Log<XSession>("Session comparision yielded that no changes were made.");
@@ -1144,9 +1144,9 @@ namespace LorvoZa.Platforms.WinGDK
 
             RefreshProperties();
             RefreshMembers(true);
-            ProcessSessionChanges(comparision);
+            ProcessSessionChanges(comparison);
 
-            XConsole.Log<XSession>("Session change event has been processed. :: Comparision Result {0} :: Properties {1}", comparision, XUtils.TryJsonSerialize(Properties));
+            XConsole.Log<XSession>("Session change event has been processed. :: Comparision Result {0} :: Properties {1}", comparison, XUtils.TryJsonSerialize(Properties));
 
             // Closed is read from the freshly fetched properties here, so true means the session
             // was closed remotely, not by this object's own write.
@@ -1193,11 +1193,11 @@ namespace LorvoZa.Platforms.WinGDK
             yield return XSessionsService.Leave();
         }
 
-        private void ProcessSessionChanges(XblMultiplayerSessionChangeTypes comparision)
+        private void ProcessSessionChanges(XblMultiplayerSessionChangeTypes comparison)
         {
             // The result is a bit set. Only the member-list bit raises MembersChanged, and other
             // change types are ignored here.
-            if ((comparision & XblMultiplayerSessionChangeTypes.MemberListChange) == XblMultiplayerSessionChangeTypes.MemberListChange)
+            if ((comparison & XblMultiplayerSessionChangeTypes.MemberListChange) == XblMultiplayerSessionChangeTypes.MemberListChange)
             {
                 InvokeMembersChangedEvent();
             }
