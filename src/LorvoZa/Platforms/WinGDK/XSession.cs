@@ -22,7 +22,7 @@ namespace LorvoZa.Platforms.WinGDK
         private bool _sessionLeft;
         private bool _memberChangePending;
         private bool _hasActivity;
-        private ulong _changeCounter;
+        private ulong _lastChangeNumber;
         private bool _isOwner;
 
         public readonly List<string> _tags = new List<string>();
@@ -793,11 +793,11 @@ namespace LorvoZa.Platforms.WinGDK
         {
             // The secure device address is set right after joining, as part of the current user's
             // membership.
-            var deviceId = XUserService.ReadSecureDeviceAddress();
+            var secureDeviceAddress = XUserService.ReadSecureDeviceAddress();
 
             var result = XAPI.TryExecute(
-                () => SDK.XBL.XblMultiplayerSessionCurrentUserSetSecureDeviceAddressBase64(Handle.Value, deviceId),
-                "Unable to set the sessions secure device address. (" + deviceId + ")"
+                () => SDK.XBL.XblMultiplayerSessionCurrentUserSetSecureDeviceAddressBase64(Handle.Value, secureDeviceAddress),
+                "Unable to set the sessions secure device address. (" + secureDeviceAddress + ")"
             );
 
             if (result)
@@ -888,9 +888,9 @@ namespace LorvoZa.Platforms.WinGDK
                     SDK.XBL.XblMultiplayerDeleteSearchHandleAsync(
                         userContext,
                         searchHandleId,
-                        x =>
+                        hr =>
                         {
-                            resolve(x, null);
+                            resolve(hr, null);
                         }
                     );
                 },
@@ -982,7 +982,7 @@ namespace LorvoZa.Platforms.WinGDK
             }
         }
 
-        private void OnMultiplayerSessionChanged(object e, XblMultiplayerSessionChangeEventArgs eventArgs)
+        private void OnMultiplayerSessionChanged(object sender, XblMultiplayerSessionChangeEventArgs eventArgs)
         {
             // Notifications arrive for every session of the user. Only those whose name equals
             // this Id are handled.
@@ -1039,13 +1039,13 @@ namespace LorvoZa.Platforms.WinGDK
                 yield break;
             }
 
-            // Change numbers must increase. _changeCounter starts at 0, so the first event with a
+            // Change numbers must increase. _lastChangeNumber starts at 0, so the first event with a
             // number of 1 or more is processed. Repeats or older events, such as 5 arriving after
             // 7, are dropped.
-            if (eventArgs.ChangeNumber <= _changeCounter)
+            if (eventArgs.ChangeNumber <= _lastChangeNumber)
             {
                 XConsole.LogWarning<XSession>(
-                    $"Session change event ignored, because the change number is lower then the last update. :: Current Number {_changeCounter} :: Event's Change Number {eventArgs.ChangeNumber}"
+                    $"Session change event ignored, because the change number is lower then the last update. :: Current Number {_lastChangeNumber} :: Event's Change Number {eventArgs.ChangeNumber}"
                 );
 
                 yield break;
@@ -1066,7 +1066,7 @@ namespace LorvoZa.Platforms.WinGDK
 
             // Record the number before the async fetch. A later event with the same number is then
             // ignored even while this one is still in flight.
-            _changeCounter = eventArgs.ChangeNumber;
+            _lastChangeNumber = eventArgs.ChangeNumber;
 
             var userContext = XUserService.CurrentUser.UserContext;
             bool success = false;
