@@ -22,7 +22,7 @@ namespace LorvoZa.Platforms.WinGDK
         private bool _sessionLeft;
         private bool _memberChangePending;
         private bool _hasActivity;
-        private ulong _changeCounter;
+        private ulong _lastChangeNumber;
         private bool _isOwner;
 
         public readonly List<string> _tags = new List<string>();
@@ -649,7 +649,7 @@ namespace LorvoZa.Platforms.WinGDK
 
             bool? success = null;
             XblMultiplayerSessionHandle newHandle = null;
-            var handleResult = 0;
+            var hresult = 0;
 
             yield return XAPI.TryExecuteAsync<XblMultiplayerSessionHandle>(
                 resolve =>
@@ -662,7 +662,7 @@ namespace LorvoZa.Platforms.WinGDK
                         {
                             // Keep the raw HRESULT so onFail can report it, because the completion
                             // callback below only receives a success flag.
-                            resolve(handleResult = hr, r);
+                            resolve(hresult = hr, r);
                         });
                 },
                 (x, y) =>
@@ -677,7 +677,7 @@ namespace LorvoZa.Platforms.WinGDK
             // failure.
             if (!success.GetValueOrDefault())
             {
-                onFail?.Invoke(handleResult);
+                onFail?.Invoke(hresult);
                 yield break;
             }
 
@@ -793,11 +793,11 @@ namespace LorvoZa.Platforms.WinGDK
         {
             // The secure device address is set right after joining, as part of the current user's
             // membership.
-            var deviceId = XUserService.ReadSecureDeviceAddress();
+            var secureDeviceAddress = XUserService.ReadSecureDeviceAddress();
 
             var result = XAPI.TryExecute(
-                () => SDK.XBL.XblMultiplayerSessionCurrentUserSetSecureDeviceAddressBase64(Handle.Value, deviceId),
-                "Unable to set the sessions secure device address. (" + deviceId + ")"
+                () => SDK.XBL.XblMultiplayerSessionCurrentUserSetSecureDeviceAddressBase64(Handle.Value, secureDeviceAddress),
+                "Unable to set the sessions secure device address. (" + secureDeviceAddress + ")"
             );
 
             if (result)
@@ -888,9 +888,9 @@ namespace LorvoZa.Platforms.WinGDK
                     SDK.XBL.XblMultiplayerDeleteSearchHandleAsync(
                         userContext,
                         searchHandleId,
-                        x =>
+                        hr =>
                         {
-                            resolve(x, null);
+                            resolve(hr, null);
                         }
                     );
                 },
@@ -982,7 +982,7 @@ namespace LorvoZa.Platforms.WinGDK
             }
         }
 
-        private void OnMultiplayerSessionChanged(object e, XblMultiplayerSessionChangeEventArgs eventArgs)
+        private void OnMultiplayerSessionChanged(object sender, XblMultiplayerSessionChangeEventArgs eventArgs)
         {
             // Notifications arrive for every session of the user. Only those whose name equals
             // this Id are handled.
@@ -1039,13 +1039,13 @@ namespace LorvoZa.Platforms.WinGDK
                 yield break;
             }
 
-            // Change numbers must increase. _changeCounter starts at 0, so the first event with a
+            // Change numbers must increase. _lastChangeNumber starts at 0, so the first event with a
             // number of 1 or more is processed. Repeats or older events, such as 5 arriving after
             // 7, are dropped.
-            if (eventArgs.ChangeNumber <= _changeCounter)
+            if (eventArgs.ChangeNumber <= _lastChangeNumber)
             {
                 XConsole.LogWarning<XSession>(
-                    $"Session change event ignored, because the change number is lower then the last update. :: Current Number {_changeCounter} :: Event's Change Number {eventArgs.ChangeNumber}"
+                    $"Session change event ignored, because the change number is lower then the last update. :: Current Number {_lastChangeNumber} :: Event's Change Number {eventArgs.ChangeNumber}"
                 );
 
                 yield break;
@@ -1066,7 +1066,7 @@ namespace LorvoZa.Platforms.WinGDK
 
             // Record the number before the async fetch. A later event with the same number is then
             // ignored even while this one is still in flight.
-            _changeCounter = eventArgs.ChangeNumber;
+            _lastChangeNumber = eventArgs.ChangeNumber;
 
             var userContext = XUserService.CurrentUser.UserContext;
             bool success = false;
@@ -1121,14 +1121,14 @@ namespace LorvoZa.Platforms.WinGDK
                 yield break;
             }
 
-            var comparision = SDK.XBL.XblMultiplayerSessionCompare(
+            var comparison = SDK.XBL.XblMultiplayerSessionCompare(
                 Handle.Value,
                 sessionHandle
             );
 
             // A change number with no actual difference keeps the current handle. The fetched
             // handle is closed unused.
-            if (comparision == XblMultiplayerSessionChangeTypes.None)
+            if (comparison == XblMultiplayerSessionChangeTypes.None)
             {
                 SDK.XBL.XblMultiplayerSessionCloseHandle(sessionHandle);
                 XConsole.Log<XSession>("Session comparision yielded that no changes were made.");
@@ -1144,9 +1144,9 @@ namespace LorvoZa.Platforms.WinGDK
 
             RefreshProperties();
             RefreshMembers(true);
-            ProcessSessionChanges(comparision);
+            ProcessSessionChanges(comparison);
 
-            XConsole.Log<XSession>("Session change event has been processed. :: Comparision Result {0} :: Properties {1}", comparision, XUtils.TryJsonSerialize(Properties));
+            XConsole.Log<XSession>("Session change event has been processed. :: Comparision Result {0} :: Properties {1}", comparison, XUtils.TryJsonSerialize(Properties));
 
             // Closed is read from the freshly fetched properties here, so true means the session
             // was closed remotely, not by this object's own write.
@@ -1193,11 +1193,11 @@ namespace LorvoZa.Platforms.WinGDK
             yield return XSessionsService.Leave();
         }
 
-        private void ProcessSessionChanges(XblMultiplayerSessionChangeTypes comparision)
+        private void ProcessSessionChanges(XblMultiplayerSessionChangeTypes comparison)
         {
             // The result is a bit set. Only the member-list bit raises MembersChanged, and other
             // change types are ignored here.
-            if ((comparision & XblMultiplayerSessionChangeTypes.MemberListChange) == XblMultiplayerSessionChangeTypes.MemberListChange)
+            if ((comparison & XblMultiplayerSessionChangeTypes.MemberListChange) == XblMultiplayerSessionChangeTypes.MemberListChange)
             {
                 InvokeMembersChangedEvent();
             }
