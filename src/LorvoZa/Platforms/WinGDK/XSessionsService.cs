@@ -679,7 +679,7 @@ namespace LorvoZa.Platforms.WinGDK
                 LastJoinRequestResult = (uint)hr switch
                 {
                     0x80070714 => XJoinRequestResult.Fail_NotFound,
-                    0x80190194 => XJoinRequestResult.Fail_NotFound,
+                    XHRConstants.HTTP_E_STATUS_NOT_FOUND => XJoinRequestResult.Fail_NotFound,
                     _ => XJoinRequestResult.Fail_UnknownError,
                 };
 
@@ -807,9 +807,9 @@ namespace LorvoZa.Platforms.WinGDK
             {
                 case 0x0:
                     return XSessionJoinResult.Success;
-                case 0x80190193:
+                case XHRConstants.HTTP_E_STATUS_FORBIDDEN:
                     return XSessionJoinResult.Forbidden;
-                case 0x80190194:
+                case XHRConstants.HTTP_E_STATUS_NOT_FOUND:
                     return XSessionJoinResult.NotFound;
                 default:
                     return XSessionJoinResult.UnknownError;
