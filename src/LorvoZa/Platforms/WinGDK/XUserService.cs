@@ -464,11 +464,11 @@ namespace LorvoZa.Platforms.WinGDK
 
                     // YES - Continue loading the metadata of the user.
                     case XUserResult.Success:
-                        XUserResult? result1 = null;
+                        XUserResult? metaDataResult = null;
                         // Sequence should wait until the FetchMetaData call is concluded.
-                        yield return FetchUserMetaData(y => { result1 = y; });
+                        yield return FetchUserMetaData(y => { metaDataResult = y; });
                         
-                        callback(result1 ?? XUserResult.UnknownError);
+                        callback(metaDataResult ?? XUserResult.UnknownError);
                         break;
 
                     default:
@@ -506,10 +506,10 @@ namespace LorvoZa.Platforms.WinGDK
                             break;
                         // YES - Continue loading the metadata of the user.
                         case XUserResult.Success:
-                            XUserResult? result1 = null;
+                            XUserResult? metaDataResult = null;
                             // Sequence should wait until the FetchMetaData call is concluded.
-                            yield return FetchUserMetaData(y => { result1 = y; });
-                            callback(result1 ?? XUserResult.UnknownError);
+                            yield return FetchUserMetaData(y => { metaDataResult = y; });
+                            callback(metaDataResult ?? XUserResult.UnknownError);
                             break;
                         default:
                             callback(userIdResult ?? XUserResult.UnknownError);
@@ -702,11 +702,9 @@ namespace LorvoZa.Platforms.WinGDK
                 yield break;
             }
 
-            // This local named HR shadows the HR helper type for the rest of the method, so
-            // HR.SUCCEEDED cannot be called below.
-            int HR = SDK.XUserGetId(userHandle, out var userId);
-            XConsole.Log(typeof(XUserService), $"Fetching User ID :: HR {HR:x8} :: {userId}");
-            switch (HR)
+            int hr = SDK.XUserGetId(userHandle, out var userId);
+            XConsole.Log(typeof(XUserService), $"Fetching User ID :: HR {hr:x8} :: {userId}");
+            switch (hr)
             {
                 case E_GAMEUSER_RESOLVE_USER_ISSUE_REQUIRED:
                     XConsole.Log(typeof(XUserService), "Fetching User ID :: E_GAMEUSER_RESOLVE_USER_ISSUE_REQUIRED");
@@ -739,12 +737,12 @@ namespace LorvoZa.Platforms.WinGDK
                 // Builds an upper bound of as many nines as the XUID has digits, at most nine so it
                 // fits an int. For example, a 4-digit XUID gives 9999 and a real-length XUID of 16
                 // digits 999999999. With XUID 0 the bound is 9.
-                var rnLengths = int.Parse("".PadRight(Math.Min(CurrentUser.XUID.ToString().Length, 9), '9'));
+                var randomIdBound = int.Parse("".PadRight(Math.Min(CurrentUser.XUID.ToString().Length, 9), '9'));
                 CurrentUser.MuteList = new[]
                                        {
-                                               (ulong) new System.Random().Next(rnLengths),
-                                               (ulong) new System.Random().Next(rnLengths),
-                                               (ulong) new System.Random().Next(rnLengths)
+                                               (ulong) new System.Random().Next(randomIdBound),
+                                               (ulong) new System.Random().Next(randomIdBound),
+                                               (ulong) new System.Random().Next(randomIdBound)
                                        };
             }
             else
@@ -782,12 +780,12 @@ namespace LorvoZa.Platforms.WinGDK
             {
                 // Same bound as for the mute list: one nine per XUID digit, at most nine. For example,
                 // XUID 123 gives 999.
-                var rnLengths = int.Parse("".PadRight(Math.Min(CurrentUser.XUID.ToString().Length, 9), '9'));
+                var randomIdBound = int.Parse("".PadRight(Math.Min(CurrentUser.XUID.ToString().Length, 9), '9'));
                 CurrentUser.AvoidList = new[]
                                         {
-                                                (ulong) new System.Random().Next(rnLengths),
-                                                (ulong) new System.Random().Next(rnLengths),
-                                                (ulong) new System.Random().Next(rnLengths)
+                                                (ulong) new System.Random().Next(randomIdBound),
+                                                (ulong) new System.Random().Next(randomIdBound),
+                                                (ulong) new System.Random().Next(randomIdBound)
                                         };
             }
             else
