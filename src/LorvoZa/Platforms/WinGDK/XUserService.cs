@@ -286,10 +286,9 @@ namespace LorvoZa.Platforms.WinGDK
             else
             {
                 CurrentUser.LocalId = new XUserLocalId() {Value = 0 };
-                // Round-trips through long and back to ulong. The value is unchanged bit for bit.
                 // Any config value that is not a valid unsigned number, or a missing config,
                 // yields XUID 0.
-                CurrentUser.XUID = (ulong)(UInt64.TryParse(_editorUserConfig?.Xuid ?? "0", out var xuid) ? (long) xuid : 0);
+                CurrentUser.XUID = UInt64.TryParse(_editorUserConfig?.Xuid ?? "0", out var xuid) ? xuid : 0;
             }
         }
 
@@ -548,7 +547,7 @@ namespace LorvoZa.Platforms.WinGDK
                 XConsole.Log(typeof(XUserService), "Adding default user silently. :: Skipped in Editor.");
                 // HResult 0 is S_OK, which makes LoginUserInternal go straight to FetchUserId.
                 // That call ignores the null handle in the editor.
-                callback?.Invoke(new XAddUserResult(0, null));
+                callback?.Invoke(new XAddUserResult(S_OK, null));
                 yield break;
             }
 
@@ -602,7 +601,7 @@ namespace LorvoZa.Platforms.WinGDK
         {
             XConsole.Log(typeof(XUserService), "Resolving sign in issues with UI");
             var tcs = new TaskCompletionSource<int>();
-            SDK.XUserResolveIssueWithUiUtf16Async(userHandle, null, r => { tcs.SetResult((int) r); });
+            SDK.XUserResolveIssueWithUiUtf16Async(userHandle, null, r => { tcs.SetResult(r); });
             // This blocks the calling thread until the UI callback runs, with -1 meaning no
             // timeout. It does not yield to the coroutine scheduler.
             XAPI.WaitFor(tcs, -1);
