@@ -286,10 +286,9 @@ namespace LorvoZa.Platforms.WinGDK
             else
             {
                 CurrentUser.LocalId = new XUserLocalId() {Value = 0 };
-                // Round-trips through long and back to ulong. The value is unchanged bit for bit.
                 // Any config value that is not a valid unsigned number, or a missing config,
                 // yields XUID 0.
-                CurrentUser.XUID = (ulong)(UInt64.TryParse(_editorUserConfig?.Xuid ?? "0", out var xuid) ? (long) xuid : 0);
+                CurrentUser.XUID = UInt64.TryParse(_editorUserConfig?.Xuid ?? "0", out var xuid) ? xuid : 0;
             }
         }
 
@@ -464,11 +463,11 @@ namespace LorvoZa.Platforms.WinGDK
 
                     // YES - Continue loading the metadata of the user.
                     case XUserResult.Success:
-                        XUserResult? result1 = null;
+                        XUserResult? metaDataResult = null;
                         // Sequence should wait until the FetchMetaData call is concluded.
-                        yield return FetchUserMetaData(y => { result1 = y; });
+                        yield return FetchUserMetaData(y => { metaDataResult = y; });
                         
-                        callback(result1 ?? XUserResult.UnknownError);
+                        callback(metaDataResult ?? XUserResult.UnknownError);
                         break;
 
                     default:
@@ -506,10 +505,10 @@ namespace LorvoZa.Platforms.WinGDK
                             break;
                         // YES - Continue loading the metadata of the user.
                         case XUserResult.Success:
-                            XUserResult? result1 = null;
+                            XUserResult? metaDataResult = null;
                             // Sequence should wait until the FetchMetaData call is concluded.
-                            yield return FetchUserMetaData(y => { result1 = y; });
-                            callback(result1 ?? XUserResult.UnknownError);
+                            yield return FetchUserMetaData(y => { metaDataResult = y; });
+                            callback(metaDataResult ?? XUserResult.UnknownError);
                             break;
                         default:
                             callback(userIdResult ?? XUserResult.UnknownError);
@@ -548,7 +547,7 @@ namespace LorvoZa.Platforms.WinGDK
                 XConsole.Log(typeof(XUserService), "Adding default user silently. :: Skipped in Editor.");
                 // HResult 0 is S_OK, which makes LoginUserInternal go straight to FetchUserId.
                 // That call ignores the null handle in the editor.
-                callback?.Invoke(new XAddUserResult(0, null));
+                callback?.Invoke(new XAddUserResult(S_OK, null));
                 yield break;
             }
 
@@ -602,7 +601,7 @@ namespace LorvoZa.Platforms.WinGDK
         {
             XConsole.Log(typeof(XUserService), "Resolving sign in issues with UI");
             var tcs = new TaskCompletionSource<int>();
-            SDK.XUserResolveIssueWithUiUtf16Async(userHandle, null, r => { tcs.SetResult((int) r); });
+            SDK.XUserResolveIssueWithUiUtf16Async(userHandle, null, r => { tcs.SetResult(r); });
             // This blocks the calling thread until the UI callback runs, with -1 meaning no
             // timeout. It does not yield to the coroutine scheduler.
             XAPI.WaitFor(tcs, -1);
@@ -702,11 +701,9 @@ namespace LorvoZa.Platforms.WinGDK
                 yield break;
             }
 
-            // This local named HR shadows the HR helper type for the rest of the method, so
-            // HR.SUCCEEDED cannot be called below.
-            int HR = SDK.XUserGetId(userHandle, out var userId);
-            XConsole.Log(typeof(XUserService), $"Fetching User ID :: HR {HR:x8} :: {userId}");
-            switch (HR)
+            int hr = SDK.XUserGetId(userHandle, out var userId);
+            XConsole.Log(typeof(XUserService), $"Fetching User ID :: HR {hr:x8} :: {userId}");
+            switch (hr)
             {
                 case E_GAMEUSER_RESOLVE_USER_ISSUE_REQUIRED:
                     XConsole.Log(typeof(XUserService), "Fetching User ID :: E_GAMEUSER_RESOLVE_USER_ISSUE_REQUIRED");
@@ -739,12 +736,12 @@ namespace LorvoZa.Platforms.WinGDK
                 // Builds an upper bound of as many nines as the XUID has digits, at most nine so it
                 // fits an int. For example, a 4-digit XUID gives 9999 and a real-length XUID of 16
                 // digits 999999999. With XUID 0 the bound is 9.
-                var rnLengths = int.Parse("".PadRight(Math.Min(CurrentUser.XUID.ToString().Length, 9), '9'));
+                var randomIdBound = int.Parse("".PadRight(Math.Min(CurrentUser.XUID.ToString().Length, 9), '9'));
                 CurrentUser.MuteList = new[]
                                        {
-                                               (ulong) new System.Random().Next(rnLengths),
-                                               (ulong) new System.Random().Next(rnLengths),
-                                               (ulong) new System.Random().Next(rnLengths)
+                                               (ulong) new System.Random().Next(randomIdBound),
+                                               (ulong) new System.Random().Next(randomIdBound),
+                                               (ulong) new System.Random().Next(randomIdBound)
                                        };
             }
             else
@@ -782,12 +779,12 @@ namespace LorvoZa.Platforms.WinGDK
             {
                 // Same bound as for the mute list: one nine per XUID digit, at most nine. For example,
                 // XUID 123 gives 999.
-                var rnLengths = int.Parse("".PadRight(Math.Min(CurrentUser.XUID.ToString().Length, 9), '9'));
+                var randomIdBound = int.Parse("".PadRight(Math.Min(CurrentUser.XUID.ToString().Length, 9), '9'));
                 CurrentUser.AvoidList = new[]
                                         {
-                                                (ulong) new System.Random().Next(rnLengths),
-                                                (ulong) new System.Random().Next(rnLengths),
-                                                (ulong) new System.Random().Next(rnLengths)
+                                                (ulong) new System.Random().Next(randomIdBound),
+                                                (ulong) new System.Random().Next(randomIdBound),
+                                                (ulong) new System.Random().Next(randomIdBound)
                                         };
             }
             else
