@@ -380,11 +380,11 @@ namespace LorvoZa.Platforms.WinGDK
             if (!XAPI.IsActive) return;
 
             // Get the source file system directory
-            var root     = Path.GetFullPath(Path.Combine(Application.persistentDataPath, "WinGDK", "Storage", "Import"));
-            var baseFile = new DirectoryInfo(root);
-            if (!baseFile.Exists)
+            var root         = Path.GetFullPath(Path.Combine(Application.persistentDataPath, "WinGDK", "Storage", "Import"));
+            var importFolder = new DirectoryInfo(root);
+            if (!importFolder.Exists)
             {
-                baseFile.Create();
+                importFolder.Create();
                 // On the first run the folder is created and then an exception is thrown anyway,
                 // so the caller learns that there is nothing to import yet.
                 throw new DirectoryNotFoundException("Import folder was not found at " + root + " :: Created it, but make sure you store all windows-style save files there, that you like to import.");
@@ -392,9 +392,9 @@ namespace LorvoZa.Platforms.WinGDK
 
             // Only one level of subfolders is read, and each subfolder name becomes a container.
             // Deeper files are ignored.
-            var allFilePaths = baseFile.EnumerateDirectories().SelectMany(x => x.EnumerateFiles().Select(y => y.FullName))
-                                       .Concat(baseFile.EnumerateFiles().Select(x => x.FullName))
-                                       .ToArray();
+            var allFilePaths = importFolder.EnumerateDirectories().SelectMany(x => x.EnumerateFiles().Select(y => y.FullName))
+                                           .Concat(importFolder.EnumerateFiles().Select(x => x.FullName))
+                                           .ToArray();
             XConsole.Log(typeof(XFileSystem), $"Found {allFilePaths.Length} file(s) to import.");
 
             EnsureProviderHandleExists();
@@ -441,7 +441,7 @@ namespace LorvoZa.Platforms.WinGDK
             XConsole.Log(typeof(XFileSystem), "Received all containers :: " + XUtils.TryJsonSerialize(containers, Formatting.None));
 
             var total     = 0;
-            var purgeList = 0;
+            var blobCount = 0;
             foreach (var container in containers)
             {
                 foreach (var blob in GetBlobs(container.Name))
@@ -450,7 +450,7 @@ namespace LorvoZa.Platforms.WinGDK
                     {
                         // Counts attempts, including those that throw, so the final log compares
                         // deleted blobs against all blobs found.
-                        purgeList++;
+                        blobCount++;
                         if (DeleteBlob(container.Name, blob.Name)) { XConsole.Log(typeof(XFileSystem), "Blob '" + container.Name + "/" + blob.Name + "' has been deleted."); total++; }
                         else { XConsole.LogWarning(typeof(XFileSystem), "Blob '" + container.Name + "/" + blob.Name + "' could not be deleted."); }
                     }
@@ -461,7 +461,7 @@ namespace LorvoZa.Platforms.WinGDK
                 DeleteContainer(container.Name);
             }
 
-            XConsole.Log(typeof(XFileSystem), $"Purged {total} blob(s) from in total {purgeList} existing blob(s).");
+            XConsole.Log(typeof(XFileSystem), $"Purged {total} blob(s) from in total {blobCount} existing blob(s).");
 
             if (useConfirmation) PurgeConfirmation = false;
         }
