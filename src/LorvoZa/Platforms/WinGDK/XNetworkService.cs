@@ -101,14 +101,14 @@ namespace LorvoZa.Platforms.WinGDK
 
             // In the editor the real hint is replaced by InternetAccess, so play mode always
             // starts as connected.
-            XNetworkingConnectivityHint resolvedConnectivityHint = new()
+            XNetworkingConnectivityHint editorConnectivityHint = new()
             {
                 ConnectivityLevel = XNetworkingConnectivityLevelHint.InternetAccess
             };
 
             // Seeds the state from the current hint, because the registered callback fires only on
             // later changes.
-            OnConnectivityChanged(IntPtr.Zero, XAPI.IsEditor ? resolvedConnectivityHint : hint);
+            OnConnectivityChanged(IntPtr.Zero, XAPI.IsEditor ? editorConnectivityHint : hint);
         }
 
         [ContextMenu("Emulate Network Disconnection")]
