@@ -160,9 +160,9 @@ namespace LorvoZa.Platforms.WinGDK
         {
             get
             {
-                XPlatforms? nullable = XPlatform.Instance?.CurrentInternal;
-                if (nullable.HasValue)
-                    return nullable.GetValueOrDefault();
+                XPlatforms? current = XPlatform.Instance?.CurrentInternal;
+                if (current.HasValue)
+                    return current.GetValueOrDefault();
                 XConsole.LogWarning<XPlatform>("Invalid access to platform property 'Current'. Instance is not existing. Returning default value.");
                 return XPlatforms.Unknown;
             }
