@@ -64,7 +64,7 @@ namespace LorvoZa.Platforms.WinGDK
             get
             {
                 if (_instance is null) return GetLifecycle();
-                var instance = (XSingleton<TSingleton>)_instance;
+                var instance = _instance;
                 var lifecycleValue = instance._lifecycle ?? default;
                 if (instance._lifecycle is null)
                 {
@@ -116,8 +116,8 @@ namespace LorvoZa.Platforms.WinGDK
             // _instance is set before StartLifecycle runs, which is why the Manual path in
             // StartLifecycle skips the duplicate check.
             _instance = new GameObject().AddComponent<TSingleton>();
-            _instance.gameObject.name = ((XSingleton<TSingleton>)_instance).GameObjectName;
-            ((XSingleton<TSingleton>)_instance).StartLifecycle(LoadLifecycleEnum.Manual);
+            _instance.gameObject.name = _instance.GameObjectName;
+            _instance.StartLifecycle(LoadLifecycleEnum.Manual);
         }
 
         void StartLifecycle(LoadLifecycleEnum lifecycle)
