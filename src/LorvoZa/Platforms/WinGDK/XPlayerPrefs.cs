@@ -27,14 +27,14 @@ namespace LorvoZa.Platforms.WinGDK
                 value = null;
 
                 // A missing blob means no key is present and is not treated as an error.
-                if (!XFileSystem.ExistsBlob("GameSaves", "XPlayerPrefs"))
+                if (!XFileSystem.ExistsBlob(XFileSystem.DEFAULT_SAVES_CONTAINER_NAME, "XPlayerPrefs"))
                 {
                     return false;
                 }
 
                 XConsole.Log(typeof(XPlayerPrefs), "Reading a value :: {0}", name);
 
-                var bytes = XFileSystem.LoadBlob("GameSaves", "XPlayerPrefs");
+                var bytes = XFileSystem.LoadBlob(XFileSystem.DEFAULT_SAVES_CONTAINER_NAME, "XPlayerPrefs");
                 // If the blob holds the JSON literal "null", deserializing gives null. The
                 // resulting NullReferenceException is caught and reported as a read failure.
                 var result = JsonConvert.DeserializeObject<XPlayerPrefsData>(Encoding.UTF8.GetString(bytes)).Data
@@ -57,7 +57,7 @@ namespace LorvoZa.Platforms.WinGDK
             try
             {
                 XConsole.Log(typeof(XPlayerPrefs), "Clearing PlayerPrefs");
-                XFileSystem.DeleteBlob("GameSaves", "XPlayerPrefs");
+                XFileSystem.DeleteBlob(XFileSystem.DEFAULT_SAVES_CONTAINER_NAME, "XPlayerPrefs");
             }
             catch (Exception error)
             {
@@ -71,7 +71,7 @@ namespace LorvoZa.Platforms.WinGDK
             {
                 byte[] bytes;
 
-                if (!XFileSystem.ExistsBlob("GameSaves", "XPlayerPrefs"))
+                if (!XFileSystem.ExistsBlob(XFileSystem.DEFAULT_SAVES_CONTAINER_NAME, "XPlayerPrefs"))
                 {
                     XConsole.Log(typeof(XPlayerPrefs), "Setting a value :: {0}: {1} :: No data found, creating new blob.", name,
                         value);
@@ -81,7 +81,7 @@ namespace LorvoZa.Platforms.WinGDK
                     var data = new XPlayerPrefsData { Data = { [name] = value } };
                     var json = JsonConvert.SerializeObject(data);
                     bytes = Encoding.UTF8.GetBytes(json);
-                    XFileSystem.SaveBlob("GameSaves", "XPlayerPrefs", bytes);
+                    XFileSystem.SaveBlob(XFileSystem.DEFAULT_SAVES_CONTAINER_NAME, "XPlayerPrefs", bytes);
                 }
                 else
                 {
@@ -90,7 +90,7 @@ namespace LorvoZa.Platforms.WinGDK
 
                     // This is a read-modify-write with no locking. Two concurrent SetValue calls
                     // can overwrite each other's key.
-                    bytes = XFileSystem.LoadBlob("GameSaves", "XPlayerPrefs");
+                    bytes = XFileSystem.LoadBlob(XFileSystem.DEFAULT_SAVES_CONTAINER_NAME, "XPlayerPrefs");
                     var json = Encoding.UTF8.GetString(bytes);
                     var data = JsonConvert.DeserializeObject<XPlayerPrefsData>(json);
                     // The indexer adds the key or overwrites it, so a duplicate name replaces the
@@ -98,7 +98,7 @@ namespace LorvoZa.Platforms.WinGDK
                     data.Data[name] = value;
                     json = JsonConvert.SerializeObject(data);
                     bytes = Encoding.UTF8.GetBytes(json);
-                    XFileSystem.SaveBlob("GameSaves", "XPlayerPrefs", bytes);
+                    XFileSystem.SaveBlob(XFileSystem.DEFAULT_SAVES_CONTAINER_NAME, "XPlayerPrefs", bytes);
                 }
 
                 XConsole.Log(typeof(XPlayerPrefs), "PlayerPrefs saved updated. {0} byte(s) written", bytes.Length);
