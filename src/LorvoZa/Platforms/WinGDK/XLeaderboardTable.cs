@@ -76,27 +76,27 @@ namespace LorvoZa.Platforms.WinGDK
             {
                 try
                 {
-                    var previousTable = new XLeaderboardTable(result, Leaderboard);
+                    var nextPage = new XLeaderboardTable(result, Leaderboard);
                     // Columns are matched by position. Each column of the new page must keep the
                     // same name and statistic as the loaded column at that index.
-                    foreach (var previousColumn in previousTable.Columns)
+                    foreach (var newColumn in nextPage.Columns)
                     {
-                        var newColumn = Columns[previousColumn.Index];
+                        var previousColumn = Columns[newColumn.Index];
                         // Column names are compared ignoring case.
-                        if (!previousColumn.Name.Equals(newColumn.Name, StringComparison.InvariantCultureIgnoreCase)) throw new Exception(
+                        if (!newColumn.Name.Equals(previousColumn.Name, StringComparison.InvariantCultureIgnoreCase)) throw new Exception(
                             "While requesting the next leaderboards rows, the xbox live server sent a different column structure then the already loaded table. " +
-                            $"The previous table's column at index {newColumn.Index} had the name '{newColumn.Name}' but the new table's column at index {previousColumn.Index} has the name '{previousColumn.Name}'.");
+                            $"The previous table's column at index {previousColumn.Index} had the name '{previousColumn.Name}' but the new table's column at index {newColumn.Index} has the name '{newColumn.Name}'.");
                         // Statistic names are compared with case.
-                        if (!previousColumn.Statistic.Name.Equals(newColumn.Statistic.Name)) throw new Exception(
+                        if (!newColumn.Statistic.Name.Equals(previousColumn.Statistic.Name)) throw new Exception(
                             "While requesting the next leaderboards rows, the xbox live server sent a different column statistic then the already loaded table. " +
-                            $"The previous table's column at index {newColumn.Index} had the statistic '{newColumn.Statistic.Name}' but the new table's column at index {previousColumn.Index} has the statistic '{previousColumn.Statistic.Name}'.");
+                            $"The previous table's column at index {previousColumn.Index} had the statistic '{previousColumn.Statistic.Name}' but the new table's column at index {newColumn.Index} has the statistic '{newColumn.Statistic.Name}'.");
                     }
                     var rowsOffsetStart = Rows.Length;
                     // Rows on the newly loaded page are numbered from zero, so they are shifted
                     // past the rows already held. With 10 rows loaded, the page's row 0 becomes
                     // index 10.
-                    foreach (var previousRow in previousTable.Rows) previousRow.Index += rowsOffsetStart;
-                    var rows = Rows.Concat(previousTable.Rows).ToArray();
+                    foreach (var newRow in nextPage.Rows) newRow.Index += rowsOffsetStart;
+                    var rows = Rows.Concat(nextPage.Rows).ToArray();
                     // Ranks are checked on the merged set before it is assigned, so if duplicates
                     // are found, Rows keeps its earlier contents and the callback gets false.
                     EnsureRowsDataIntegrity(rows);
