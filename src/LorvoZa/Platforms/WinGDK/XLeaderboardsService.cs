@@ -34,23 +34,23 @@ namespace LorvoZa.Platforms.WinGDK
             return XPlatformService.Resources.LeaderboardsSettings?.Leaderboards?.FirstOrDefault(x => x.Name.Equals(leaderboardName, StringComparison.InvariantCultureIgnoreCase));
         }
 
-        private static void ProcessLeaderboardResult(Action<XLeaderboardTable> callback, XblLeaderboardResult xblLeaderboardTable, ILeaderboard leaderboard)
+        private static void ProcessLeaderboardResult(Action<XLeaderboardTable> callback, XblLeaderboardResult xblLeaderboardResult, ILeaderboard leaderboard)
         {
             try
             {
                 // A failed request arrives here as null, and the callback is still invoked, with
                 // null.
-                if (xblLeaderboardTable is null)
+                if (xblLeaderboardResult is null)
                 {
                     XConsole.LogWarning(typeof(XLeaderboardsService), $"The leaderboard table that has been received is null.");
                     callback?.Invoke(null);
                     return;
                 }
 
-                XConsole.Log(typeof(XLeaderboardsService), $"Leaderboard table has been received. Processing entries... :: {XUtils.TryJsonSerialize(xblLeaderboardTable)}");
+                XConsole.Log(typeof(XLeaderboardsService), $"Leaderboard table has been received. Processing entries... :: {XUtils.TryJsonSerialize(xblLeaderboardResult)}");
 
-                XLeaderboardTable Value = new XLeaderboardTable(xblLeaderboardTable, leaderboard);
-                callback?.Invoke(Value);
+                XLeaderboardTable table = new XLeaderboardTable(xblLeaderboardResult, leaderboard);
+                callback?.Invoke(table);
             }
             catch (Exception exception)
             {
