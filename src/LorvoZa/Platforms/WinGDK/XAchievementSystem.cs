@@ -28,7 +28,7 @@ namespace LorvoZa.Platforms.WinGDK
         /// </summary>
         private const int MAX_ACHIEVEMENTS = int.MaxValue;
         private const int SKIPPED_ACHIEVEMENTS = 0;
-        private const bool LOAD_UNBLOCKED_ONLY = false;
+        private const bool LOAD_UNLOCKED_ONLY = false;
 
         public static bool UseOfflineAchievements { get; private set; }
         public static bool AchievementsLoaded { get; private set; }
@@ -288,7 +288,7 @@ namespace LorvoZa.Platforms.WinGDK
 
             XblAchievementsResultHandle achievementsResult = null;
 
-            SDK.XBL.XblAchievementsGetAchievementsForTitleIdAsync(XUserService.CurrentUser.UserContext, XUserService.CurrentUser.XUID, XPlatformService.Resources.XboxLiveSettings.TitleIdUInt, XblAchievementType.All, LOAD_UNBLOCKED_ONLY, XblAchievementOrderBy.DefaultOrder, SKIPPED_ACHIEVEMENTS, MAX_ACHIEVEMENTS, (hr, resultHandle) =>
+            SDK.XBL.XblAchievementsGetAchievementsForTitleIdAsync(XUserService.CurrentUser.UserContext, XUserService.CurrentUser.XUID, XPlatformService.Resources.XboxLiveSettings.TitleIdUInt, XblAchievementType.All, LOAD_UNLOCKED_ONLY, XblAchievementOrderBy.DefaultOrder, SKIPPED_ACHIEVEMENTS, MAX_ACHIEVEMENTS, (hr, resultHandle) =>
             {
                 achievementsResult = resultHandle;
                 hResult = hr;
