@@ -46,11 +46,11 @@ namespace LorvoZa.Platforms.WinGDK.Public
         /// <summary>
         /// Friendly name as it stood when the asset was enabled, used to detect inspector edits.
         /// </summary>
-        private string _friendlyNameO;
+        private string _previousFriendlyName;
 
         public void OnEnable()
         {
-            _friendlyNameO = FriendlyName;
+            _previousFriendlyName = FriendlyName;
         }
 
         /// <summary>
@@ -59,13 +59,13 @@ namespace LorvoZa.Platforms.WinGDK.Public
         /// </summary>
         public void OnValidate()
         {
-            if (_friendlyNameO != FriendlyName)
+            if (_previousFriendlyName != FriendlyName)
             {
                 // The first time a name is set on an asset that had none, it is only recorded, and
                 // the file is not renamed.
-                if (string.IsNullOrEmpty(_friendlyNameO))
+                if (string.IsNullOrEmpty(_previousFriendlyName))
                 {
-                    _friendlyNameO = FriendlyName;
+                    _previousFriendlyName = FriendlyName;
                     // Returning here also skips the id warnings for this validation pass.
                     return;
                 }
@@ -84,7 +84,7 @@ namespace LorvoZa.Platforms.WinGDK.Public
 
                     // The new name is recorded after the rename, so later passes reach the id checks.
                     assetDataService.RenameAsset(assetPath, assetName);
-                    _friendlyNameO = FriendlyName;
+                    _previousFriendlyName = FriendlyName;
                 }
             }
 
