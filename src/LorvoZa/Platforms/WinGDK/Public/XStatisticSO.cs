@@ -187,31 +187,31 @@ namespace LorvoZa.Platforms.WinGDK.Public
         {
             preventUpload = false; 
             
-            var inbound = convert(incomingValue);
-            var outbound = currentValue == null ? default(T) : convert(currentValue);
+            var incoming = convert(incomingValue);
+            var current = currentValue == null ? default(T) : convert(currentValue);
 
             switch (m_Operator)
             {
                 case XStatisticOperator.Max:
                     // Sets preventUpload when the new value is less than or equal to the
                     // current one, so SetValue discards it and the higher value is kept.
-                    if (inbound.CompareTo(outbound) <= 0)
+                    if (incoming.CompareTo(current) <= 0)
                         preventUpload = true;
 
-                    incomingValue = inbound;
+                    incomingValue = incoming;
                     break;
                 case XStatisticOperator.Min:
                     // Sets preventUpload when there is a current value and the new value is greater
                     // than or equal to it, so SetValue discards it and the lower value is kept.
-                    if (currentValue != null && inbound.CompareTo(outbound) >= 0)
+                    if (currentValue != null && incoming.CompareTo(current) >= 0)
                         preventUpload = true;
                     
-                    incomingValue = inbound;
+                    incomingValue = incoming;
                     break;
                 case XStatisticOperator.Sum:
                     // Sum adds the incoming amount to the current value, e.g. current 10 and
                     // incoming 2 store 12.
-                    incomingValue = add(outbound, inbound);
+                    incomingValue = add(current, incoming);
                     break;
                 default: 
                     throw new ArgumentOutOfRangeException(); 
