@@ -87,20 +87,20 @@ namespace LorvoZa.Platforms.WinGDK
         {
             // Accepts tags like "en-US" or "zh_Hans": 2–4 word characters, an underscore or dash,
             // then 2–5 word characters.
-            var ietfTagToCheck = new Regex(@"^(\w{2,4})[_-](\w{2,5})$");
+            var ietfTagPattern = new Regex(@"^(\w{2,4})[_-](\w{2,5})$");
             foreach (var data in this.Data)
             {
-                var ietfTag = ietfTagToCheck.Match(data.LongIETFTag);
+                var ietfTag = ietfTagPattern.Match(data.LongIETFTag);
                 var ietfTagAlternative =
                     string.IsNullOrEmpty(data.LongIETFTagAlternative)
                         ? default
-                        : ietfTagToCheck.Match(data.LongIETFTagAlternative);
+                        : ietfTagPattern.Match(data.LongIETFTagAlternative);
 
                 // Skips entries whose own tag, or non-empty alternative, does not fit the pattern.
                 if (!ietfTag.Success || (ietfTagAlternative != null && !ietfTagAlternative.Success))
                     continue;
 
-                var current = ietfTagToCheck.Match(value);
+                var current = ietfTagPattern.Match(value);
 
                 if (!current.Success)
                     continue;
