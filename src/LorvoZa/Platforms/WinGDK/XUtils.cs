@@ -104,8 +104,7 @@ namespace LorvoZa.Platforms.WinGDK
                 return original;
             }
             var sanitized = SanitizeNormalToPascalCase(original);
-            sanitized = SanitizePascalToCamelCase(in sanitized);
-            return sanitized;
+            return SanitizePascalToCamelCase(in sanitized);
         }
 
         public static string SanitizeCamelToPascalCase(in string original) {
@@ -218,7 +217,7 @@ namespace LorvoZa.Platforms.WinGDK
 
                 // The key handle is opened here and is always closed in the finally block below,
                 // so every path must exit through that block.
-                status = XInterop.Advapi32.RegOpenKeyEx(new IntPtr(unchecked((int) inHive)), inKeyName, 0, 0x0101u, out hkey);
+                status = XInterop.Advapi32.RegOpenKeyEx(new IntPtr(unchecked((int) inHive)), inKeyName, 0, (uint) XInterop.Advapi32.RegSAM.QUERY64, out hkey);
                 switch (status) {
                     case XInterop.ERROR_FILE_NOT_FOUND:
                         break;
@@ -243,7 +242,7 @@ namespace LorvoZa.Platforms.WinGDK
                     default:
                         // Status 3 is skipped along with file-not-found, so a missing path is also
                         // not logged.
-                        if (status != 3u) {
+                        if (status != XInterop.ERROR_PATH_NOT_FOUND) {
                             XConsole.LogWarning(typeof(XUtils), $"OpenKey (Query) failed {status}: {FormatMessage(status)}");
                         }
                         break;
