@@ -22,7 +22,7 @@ namespace LorvoZa.Platforms.WinGDK
             sb.AppendFormat(" :: {0} {1}", nameof(query.Scid), query.Scid);
             sb.AppendFormat(" :: {0} {1}", nameof(query.SessionTemplateNameFilter), query.SessionTemplateNameFilter);
             sb.AppendFormat(" :: {0} {1}", nameof(query.VisibilityFilter), query.VisibilityFilter);
-            sb.AppendFormat(" :: {0} {1}", nameof(query.XuidFilters), String.Join(", ", (ulong[])query.XuidFilters));
+            sb.AppendFormat(" :: {0} {1}", nameof(query.XuidFilters), String.Join(", ", query.XuidFilters));
             return sb.ToString();
         }
 
