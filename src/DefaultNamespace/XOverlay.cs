@@ -174,10 +174,10 @@ namespace DefaultNamespace
                 // Integer division gives whole megabytes, for example 1,610,612,736 / 1,048,576 =
                 // 1536. The F2 format therefore always shows .00, and anything under 1 MB reads as
                 // "Unknown".
-                var totalMemoryBytes = Profiler.GetTotalAllocatedMemoryLong() / ONE_MEGABYTE;
-                var totalReservedBytes = Profiler.GetTotalReservedMemoryLong() / ONE_MEGABYTE;
-                var graphicsMemoryBytes = Profiler.GetAllocatedMemoryForGraphicsDriver() / ONE_MEGABYTE;
-                var availablePhysicalBytes = GetAvailablePhysicalMemoryBytes() / ONE_MEGABYTE;
+                var totalMemoryMb = Profiler.GetTotalAllocatedMemoryLong() / ONE_MEGABYTE;
+                var totalReservedMb = Profiler.GetTotalReservedMemoryLong() / ONE_MEGABYTE;
+                var graphicsMemoryMb = Profiler.GetAllocatedMemoryForGraphicsDriver() / ONE_MEGABYTE;
+                var availablePhysicalMb = GetAvailablePhysicalMemoryBytes() / ONE_MEGABYTE;
 
                 if (m_FrameDeltaLabel)
                     m_FrameDeltaLabel.text = $"{deltaMs:F2}";
@@ -186,13 +186,13 @@ namespace DefaultNamespace
                 if (m_FrameAverageLabel)
                     m_FrameAverageLabel.text = $"{avgDeltaMs:F2} / {avgFps:F1}";
                 if (m_MemoryUsageLabel)
-                    m_MemoryUsageLabel.text = totalMemoryBytes > 0 ? $"{totalMemoryBytes:F2} MB" : "Unknown";
+                    m_MemoryUsageLabel.text = totalMemoryMb > 0 ? $"{totalMemoryMb:F2} MB" : "Unknown";
                 if (m_GpuMemoryLabel)
-                    m_GpuMemoryLabel.text = graphicsMemoryBytes > 0 ? $"{graphicsMemoryBytes:F2} MB" : "Unknown";
+                    m_GpuMemoryLabel.text = graphicsMemoryMb > 0 ? $"{graphicsMemoryMb:F2} MB" : "Unknown";
                 if (m_ReservedMemoryLabel)
-                    m_ReservedMemoryLabel.text = totalReservedBytes > 0 ? $"{totalReservedBytes:F2} MB" : "Unknown";
+                    m_ReservedMemoryLabel.text = totalReservedMb > 0 ? $"{totalReservedMb:F2} MB" : "Unknown";
                 if (m_TotalReservedMemoryLabel)
-                    m_TotalReservedMemoryLabel.text = availablePhysicalBytes > 0 ? $"{availablePhysicalBytes:F2} MB" : "Unknown";
+                    m_TotalReservedMemoryLabel.text = availablePhysicalMb > 0 ? $"{availablePhysicalMb:F2} MB" : "Unknown";
             }
         }
 
@@ -201,12 +201,12 @@ namespace DefaultNamespace
             if (_profilerLogWriter == null)
                 return;
 
-            var totalMemoryBytes = Profiler.GetTotalAllocatedMemoryLong() / ONE_MEGABYTE;
-            var totalReservedBytes = Profiler.GetTotalReservedMemoryLong() / ONE_MEGABYTE;
-            var graphicsMemoryBytes = Profiler.GetAllocatedMemoryForGraphicsDriver() / ONE_MEGABYTE;
-            var availablePhysicalBytes = GetAvailablePhysicalMemoryBytes() / ONE_MEGABYTE;
+            var totalMemoryMb = Profiler.GetTotalAllocatedMemoryLong() / ONE_MEGABYTE;
+            var totalReservedMb = Profiler.GetTotalReservedMemoryLong() / ONE_MEGABYTE;
+            var graphicsMemoryMb = Profiler.GetAllocatedMemoryForGraphicsDriver() / ONE_MEGABYTE;
+            var availablePhysicalMb = GetAvailablePhysicalMemoryBytes() / ONE_MEGABYTE;
 
-            var logEntry = $"[{DateTime.Now:HH:mm:ss}] FPS: {currentFps:F1} | Frame: {deltaMs:F2}ms | Memory: {totalMemoryBytes:F2}MB | Reserved: {totalReservedBytes:F2}MB | GPU: {graphicsMemoryBytes:F2}MB | Total Available: {availablePhysicalBytes:F2}MB";
+            var logEntry = $"[{DateTime.Now:HH:mm:ss}] FPS: {currentFps:F1} | Frame: {deltaMs:F2}ms | Memory: {totalMemoryMb:F2}MB | Reserved: {totalReservedMb:F2}MB | GPU: {graphicsMemoryMb:F2}MB | Total Available: {availablePhysicalMb:F2}MB";
             
             _profilerLogWriter.WriteLine(logEntry);
             _profilerLogWriter.Flush();
@@ -278,12 +278,12 @@ namespace DefaultNamespace
             
             Profiler.enabled = true;
             
-            var persistentDataPath = Path.Combine(Application.persistentDataPath, "WinGDK", "Logs");
-            if (!Directory.Exists(persistentDataPath))
-                Directory.CreateDirectory(persistentDataPath);
+            var logDirectory = Path.Combine(Application.persistentDataPath, "WinGDK", "Logs");
+            if (!Directory.Exists(logDirectory))
+                Directory.CreateDirectory(logDirectory);
             
-            _profilerLogPathLatest = Path.Combine(persistentDataPath, "XProfiler.Latest.log");
-            _profilerLogPathPrevious = Path.Combine(persistentDataPath, "XProfiler.Previous.log");
+            _profilerLogPathLatest = Path.Combine(logDirectory, "XProfiler.Latest.log");
+            _profilerLogPathPrevious = Path.Combine(logDirectory, "XProfiler.Previous.log");
             
             if (File.Exists(_profilerLogPathLatest))
             {
