@@ -179,25 +179,25 @@ namespace LorvoZa.Platforms.WinGDK
         /// </summary>
         public static void CreatePlaceholderLocalizedStrings(XNamespace locNS, XElement localizationsRoot, XName localizedStringXName, Guid achievementGuid, string placeholderDescription)
         {
-            Func<string, XElement> truncate = (x) =>
+            Func<string, XElement> enUsValue = (x) =>
                  new XElement(XName.Get("Value", locNS.NamespaceName), new XAttribute("locale", "en-US"), x);
 
             localizationsRoot.Add(
                 new XElement(localizedStringXName,
                     new XAttribute("id", string.Format("AchievementNameId_{0}", achievementGuid)),
-                    truncate(achievementGuid.ToString())
+                    enUsValue(achievementGuid.ToString())
                 )
             );
             localizationsRoot.Add(
                 new XElement(localizedStringXName,
                     new XAttribute("id", string.Format("UnlockedDescriptionId_{0}", achievementGuid)),
-                    truncate(placeholderDescription)
+                    enUsValue(placeholderDescription)
                 )
             );
             localizationsRoot.Add(
                 new XElement(localizedStringXName,
                     new XAttribute("id", string.Format("LockedDescriptionId_{0}", achievementGuid)),
-                    truncate(placeholderDescription)
+                    enUsValue(placeholderDescription)
                 )
             );
         }
@@ -231,19 +231,19 @@ namespace LorvoZa.Platforms.WinGDK
                 {
                     // The language pair name uses underscores while the XML locale attribute uses
                     // hyphens, so a value such as en_US becomes en-US; default_ (English) is en-US.
-                    var currentLocal = localisedStrings.Locale.GDKLanguagePair == GameConfigLanguages.default_ ? "en-US" : localisedStrings.Locale.GDKLanguagePair.ToString().Replace("_", "-");
+                    var currentLocale = localisedStrings.Locale.GDKLanguagePair == GameConfigLanguages.default_ ? "en-US" : localisedStrings.Locale.GDKLanguagePair.ToString().Replace("_", "-");
 
-                    var xnLocalizedString = XName.Get("Value", locNS.NamespaceName);
-                    var valueTitle = new XElement(xnLocalizedString,
-                        new XAttribute("locale", currentLocal),
+                    var valueXName = XName.Get("Value", locNS.NamespaceName);
+                    var valueTitle = new XElement(valueXName,
+                        new XAttribute("locale", currentLocale),
                         localisedStrings.Name
                     );
-                    var valueUnlocked = new XElement(xnLocalizedString,
-                        new XAttribute("locale", currentLocal),
+                    var valueUnlocked = new XElement(valueXName,
+                        new XAttribute("locale", currentLocale),
                         localisedStrings.UnlockDescription
                     );
-                    var valueLocked = new XElement(xnLocalizedString,
-                        new XAttribute("locale", currentLocal),
+                    var valueLocked = new XElement(valueXName,
+                        new XAttribute("locale", currentLocale),
                         localisedStrings.LockedDescription
                     );
 
