@@ -28,7 +28,7 @@ namespace LorvoZa.Platforms.WinGDK
             {
                 // Every field except Gamerscore is required; a missing element or a bad number
                 // throws and is turned into the XException below.
-                var pca = new XPartnerCenterAchievement()
+                return new XPartnerCenterAchievement()
                 {
                     AchievementNameId = parent.Elements().First(x => x.Name.LocalName == nameof(AchievementNameId)).Value,
                     BaseAchievement = parent.Elements().First(x => x.Name.LocalName == nameof(BaseAchievement)).Value == "true",
@@ -42,8 +42,6 @@ namespace LorvoZa.Platforms.WinGDK
                     IconImageId = parent.Elements().First(x => x.Name.LocalName == nameof(IconImageId))
                         .Value
                 };
-
-                return pca;
             }
             catch (Exception e)
             {
