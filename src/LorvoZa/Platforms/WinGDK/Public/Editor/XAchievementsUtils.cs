@@ -236,10 +236,10 @@ namespace LorvoZa.Platforms.WinGDK.Public.Editor
         {
             // Throws DirectoryNotFoundException when the folder is missing; exactly one .vdf file
             // must be present.
-            var localizationSourceFile = Directory.GetFiles(Path.Combine(Application.dataPath, "Plugins/GDK/Localization/Source"), "*.vdf");
-            if (localizationSourceFile.Length == 0) throw new FileNotFoundException("Unable to find the localization source file. :: Make sure you store the localization source file (.vfd) in the Plugins/GDK/Localization/Source directory.");
-            if (localizationSourceFile.Length > 1) throw new XException($"Found more than one localization source file. :: {string.Join(", ", localizationSourceFile)}");
-            return File.ReadAllText(localizationSourceFile[0]);
+            var localizationSourceFiles = Directory.GetFiles(Path.Combine(Application.dataPath, "Plugins/GDK/Localization/Source"), "*.vdf");
+            if (localizationSourceFiles.Length == 0) throw new FileNotFoundException("Unable to find the localization source file. :: Make sure you store the localization source file (.vfd) in the Plugins/GDK/Localization/Source directory.");
+            if (localizationSourceFiles.Length > 1) throw new XException($"Found more than one localization source file. :: {string.Join(", ", localizationSourceFiles)}");
+            return File.ReadAllText(localizationSourceFiles[0]);
         }
     }
 }
