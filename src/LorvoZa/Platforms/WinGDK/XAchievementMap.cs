@@ -14,7 +14,7 @@ namespace LorvoZa.Platforms.WinGDK
             AchievementID       =  id;
             XAchievementID      =  xboxId;
             // A missing Xbox achievement, or any progress state other than Achieved, counts as
-            // Unachieved.
+            // Locked.
             Status              =  achievement == null ? XCachedAchievementStatus.Locked : achievement.ProgressState == XblAchievementProgressState.Achieved ? XCachedAchievementStatus.Unlocked : XCachedAchievementStatus.Locked;
             XblAchievement      =  achievement;
         }

@@ -216,7 +216,7 @@ namespace LorvoZa.Platforms.WinGDK
             try
             {
                 XConsole.Log(typeof(XFileSystem), $"Try Saving blob :: Container {containerName} :: Blob {blobName} :: Data {data.Length} bytes");
-                // Returns NotInitialized here instead of throwing as EnsureProviderHandleExists
+                // Returns MissingProviderHandle here instead of throwing as EnsureProviderHandleExists
                 // would. The data.Length log above still throws on null data, and that lands in
                 // the generic catch as UnknownError.
                 if (_providerHandle == null) return XSaveResult.MissingProviderHandle;

@@ -770,7 +770,7 @@ namespace LorvoZa.Platforms.WinGDK
             // Create a join request object.
             XSessionJoinRequest request = new XSessionJoinRequest(inviteUri, context);
 
-            // If the logod session auto load is set to false, 
+            // If the AutoLoadSessionsOnJoinRequest setting is set to false,
             // initialize a join request and trigger the event from here.
             if (!XPlatformService.Resources.MultiplayerSettings.AutoLoadSessionsOnJoinRequest)
             {
